@@ -5,7 +5,6 @@ using Rennevex.Launcher.Constants;
 using Rennevex.Launcher.Properties;
 using Rennevex.Launcher.Source.Bean;
 using Rennevex.Launcher.Source.Game;
-using Rennevex.Launcher.Source.Manager;
 using Rennevex.Launcher.Source.Utils;
 using System;
 using ThinkingSDK.PC;

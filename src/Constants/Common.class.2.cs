@@ -10,6 +10,18 @@ namespace Rennevex.Launcher.Constants
 
     }
 
+    public static class ConfigKey
+    {
+        /// <summary>
+        /// The sections of config.ini: [Launcher] and [Game].
+        /// </summary>
+        public enum Config_Group
+        {
+            Launcher,
+            Game
+        }
+    }
+
     public static class LanguageHeaderString
     {
         /// <summary>

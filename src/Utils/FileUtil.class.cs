@@ -9,7 +9,6 @@ using System.Windows.Forms;
 using Rennevex.Common.Util;
 using Rennevex.Launcher.Config;
 using Rennevex.Launcher.Source.Utils;
-using SWFEDownLoader_CS.Config;
 
 namespace Rennevex.Launcher.Utils
 {
@@ -131,6 +130,11 @@ namespace Rennevex.Launcher.Utils
                 return 0;
             }
         }
+        /// <summary>
+        /// The version marker written into the install folder once the game is installed.
+        /// </summary>
+        public const string GameVersionFileName = "reverse1999_version.ini";
+
         /// <summary>
         /// Returns the trimmed file text, or an empty string when the file is missing or cannot be
         /// read.

@@ -106,7 +106,7 @@ internal class CurlMultiDownloader
     private static extern int curl_multi_perform(IntPtr multiHandle, out int runningHandles);
 
     [DllImport("libcurl-x64.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "curl_multi_info_read")]
-    private static extern int curl_multi_info_read(IntPtr multiHandle, out int messagesInQueue);
+    private static extern IntPtr curl_multi_info_read(IntPtr multiHandle, out int messagesInQueue);
 
     [DllImport("libcurl-x64.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "curl_easy_init")]
     private static extern IntPtr curl_easy_init();

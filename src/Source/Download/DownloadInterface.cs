@@ -1,4 +1,3 @@
-using Rennevex.Common.Model;
 using Rennevex.Launcher.Source.Game;
 using System;
 using System.Threading;

@@ -41,7 +41,7 @@ namespace Rennevex.Launcher.Source.Ui
             // 1.标题
             Label titleLabel = new Label
             {
-                Text = Common.LocalDialogTitle[AppSettings.Instance.Language_index],
+                Text = Constants.Common.LocalDialogTitle[AppSettings.Instance.Language_index],
                 Size = new Size(this.Width, 48),
                 TextAlign = ContentAlignment.MiddleCenter,
                 Font = new Font(LauncherApplication.GetInstance().GetFontStyle(), 12, FontStyle.Bold),

@@ -10,7 +10,6 @@ using Rennevex.Launcher.Constants;
 using Rennevex.Launcher.Source.Download.Data;
 using Rennevex.Launcher.Source.Game;
 using Rennevex.Launcher.Utils;
-using SevenZip;
 using Newtonsoft.Json; // 添加Newtonsoft.Json命名空间
 using ThinkingSDK.PC; // 添加ThinkingSDK.PC命名空间的引用
 
