@@ -1,5 +1,4 @@
 using Rennevex.Common.Download;
-using Rennevex.Common.Extensions;
 using Rennevex.Common.Util;
 using Rennevex.Launcher.Config;
 using Rennevex.Launcher.Constants;
@@ -83,6 +82,7 @@ namespace Rennevex.Launcher.Source.Download.Files
                 {
                     RennevexLogger.DebugLog("use [filesFromJson] mc data，start to download");
                     MixDBAndJsonFileData();
+                    return;
                 }
             }
 
@@ -343,10 +343,10 @@ namespace Rennevex.Launcher.Source.Download.Files
 
             long downloadSpeedLimit = 0;
             // With a limit on, the configured speed in KB is turned into bytes per second for each
-            // file, divided across maxConcurrency - 2 shares. For example, 2048 KB with
+            // file, divided across maxConcurrency - 2 shares (at least one). For example, 2048 KB with
             // maxConcurrency 6 gives 2048 * 1024 / 4 = 524288 bytes per second per file, and 0
             // means no limit.
-            if (AppSettings.Instance.DownloadSpeedLimit) downloadSpeedLimit = AppSettings.Instance.DownloadSpeed * 1024 / (maxConcurrency - 2);
+            if (AppSettings.Instance.DownloadSpeedLimit) downloadSpeedLimit = AppSettings.Instance.DownloadSpeed * 1024 / Math.Max(1, maxConcurrency - 2);
             var fileDownloader = new FileDownloader(downloadUrl, downloadSpeedLimit);
 
             //先判断是否已经下载过  已经下载过且正确就不需要开始下载

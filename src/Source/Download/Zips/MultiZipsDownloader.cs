@@ -192,7 +192,7 @@ namespace Rennevex.Launcher.Source.Download.Zips
             {
                 // Splits the speed limit, given in KB/s, across tasks. For example, 512 KB/s with
                 // maxConcurrency 6 gives 512*1024/4 = 131072 bytes per task.
-                extraBytesEachTask = (AppSettings.Instance.DownloadSpeed * 1024) / (maxConcurrency - 2);
+                extraBytesEachTask = (AppSettings.Instance.DownloadSpeed * 1024) / Math.Max(1, maxConcurrency - 2);
             }
             FileDownloader fileDownloader = new FileDownloader(downloadUrl, extraBytesEachTask);
             string saveFilePath = GameCommon.GetGameDownloadTempFilePath(downloadUrl);

@@ -205,7 +205,7 @@ namespace Rennevex.Launcher.Source.Download.Zips
             long extraBytesEachTask = 0;
             if (AppSettings.Instance.DownloadSpeedLimit)
             {
-                extraBytesEachTask = (AppSettings.Instance.DownloadSpeed * 1024) / (maxConcurrency - 2);
+                extraBytesEachTask = (AppSettings.Instance.DownloadSpeed * 1024) / Math.Max(1, maxConcurrency - 2);
             }
             FileDownloader fileDownloader = new FileDownloader(downloadUrl, extraBytesEachTask);
             string saveFilePath = GameCommon.GetGameDownloadTempFilePath(downloadUrl);
