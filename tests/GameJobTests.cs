@@ -1,0 +1,218 @@
+using Newtonsoft.Json.Linq;
+using Rennevex.Launcher.Config;
+using Rennevex.Launcher.Constants;
+using Rennevex.Launcher.Source.Download.Data;
+using Rennevex.Launcher.Source.Download.Zips;
+using Rennevex.Launcher.Source.Game;
+using Rennevex.Launcher.Utils;
+
+namespace Rennevex.Launcher.Tests
+{
+    /// <summary>
+    /// Jobs 3, 5-9: the game's state, download, install, pause and resume, update and start,
+    /// through the page messages and the stub server's sample packages.
+    /// </summary>
+    [Collection("Launcher")]
+    public class GameJobTests
+    {
+        private readonly LauncherFixture launcher;
+
+        public GameJobTests(LauncherFixture launcher)
+        {
+            this.launcher = launcher;
+            launcher.Send("setDownloadSpeed", new { downloadSpeedLimit = false, downloadSpeed = 0 });
+            launcher.ResetGameState();
+        }
+
+        private static string InstallDir => GameCommon.GetGameExeDefaultInstallDir();
+
+        private void CheckGameVersion(int expectedStatus)
+        {
+            GamePlugin.GetInstance().CheckGameVersion(false);
+            launcher.WaitForGameStatus(expectedStatus);
+        }
+
+        private void DownloadAndInstall(string package, string version)
+        {
+            launcher.MakeSample("--package", package, "--game-version", version);
+            CheckGameVersion(GameInstallStatus.NotInstalled);
+            launcher.Send("downloadGame");
+            launcher.WaitFor("downloading");
+            launcher.WaitForGameStatus(GameInstallStatus.Installed);
+        }
+
+        private List<string> PackageUrls => GamePlugin.GetInstance().GetGameVersionInfo().currentPackageInfo.packageUrls;
+
+        private void AssertInstalled(string version)
+        {
+            Assert.True(File.Exists(Path.Combine(InstallDir, "Game.exe")));
+            Assert.Equal(version, File.ReadAllText(Path.Combine(InstallDir, "data", "version.txt")).Trim());
+            Assert.Equal(version, FileUtil.ReadGameVerionInGameExeDir(InstallDir));
+            Assert.Equal(version, GameCommon.GetGameInstallVersion());
+            Assert.Equal(InstallDir, GameCommon.GetGameExeInstalledDir());
+            Assert.Equal(GameInstallStatus.Installed, AppSettings.Instance.GameInstallStatus);
+        }
+
+        private static string TrackedEvents => File.ReadAllText(Path.Combine(Application.StartupPath, "logs", "track-events.log"));
+
+        [Fact]
+        public void ZipPackage_IsDownloadedUnpackedAndInstalled()
+        {
+            DownloadAndInstall("zip", "1.0.0");
+
+            AssertInstalled("1.0.0");
+            Assert.All(PackageUrls, url => Assert.False(File.Exists(GameCommon.GetGameDownloadRealFilePath(url))));
+            Assert.Empty(MultiExtractZipWith7zShellByDownloader.GetInstance().LoadExtractedFilesRecord());
+            Assert.Equal(0, AppSettings.Instance.GameDownloadType);
+            foreach (string name in new[] { TrackEvent.EVENT_DownloadGame_Start, TrackEvent.EVENT_DownloadGame_Finish, TrackEvent.EVENT_Install_Start, TrackEvent.EVENT_Install_Finish })
+            {
+                Assert.Contains($"\"{name}\"", TrackedEvents);
+            }
+        }
+
+        [Fact]
+        public void FileListPackage_IsDownloadedCheckedAndRecorded()
+        {
+            DownloadAndInstall("files", "1.0.0");
+
+            AssertInstalled("1.0.0");
+            Assert.Equal(1, AppSettings.Instance.GameDownloadType);
+            string packageJson = GamePlugin.GetInstance().GetGameVersionInfo().currentPackageInfo.packageJson;
+            var list = GameCommon.GetDownloadInfoFromJsonFileAsync(GameCommon.GetGameJsonFilePath(packageJson)).Result;
+            using (var db = new DownloadDbContext(GameCommon.GetDbFilePath(packageJson)))
+            {
+                Assert.Equal(list.smallFilesInfo.Count, db.multiFilesInfo.Count());
+            }
+        }
+
+        [Fact]
+        public void PausedDownload_ReportsProgressAfterARestart_AndResumesToTheEnd()
+        {
+            launcher.MakeSample("--package", "zip", "--game-version", "1.0.0", "--filler-kb", "512");
+            CheckGameVersion(GameInstallStatus.NotInstalled);
+            launcher.Send("setDownloadSpeed", new { downloadSpeedLimit = true, downloadSpeed = 128 });
+            launcher.Send("downloadGame");
+            launcher.WaitFor("downloading", m => (long)m["actionData"]["bytesReceived"] > 0);
+            launcher.Send("pauseDownload");
+            launcher.WaitFor("downloadPaused");
+            Assert.Equal(1, AppSettings.Instance.GameInstallStatus);
+
+            // What the next start does: job 3 reports "downloading" with the progress on disk.
+            GamePlugin.GetInstance().CheckGameVersion(false);
+            JObject status = launcher.WaitForGameStatus(1);
+            double percent = (double)status["actionData"]["downloadingInfo"]["percent"];
+            Assert.InRange(percent, 0.01, 99.99);
+
+            launcher.Send("setDownloadSpeed", new { downloadSpeedLimit = false, downloadSpeed = 0 });
+            launcher.Send("downloadGame");
+            JObject resumed = launcher.WaitFor("downloading");
+            Assert.True((long)resumed["actionData"]["bytesReceived"] > 0);
+            launcher.WaitForGameStatus(GameInstallStatus.Installed);
+            AssertInstalled("1.0.0");
+        }
+
+        [Fact]
+        public void InstalledGame_NewerForcedVersion_IsOfferedAndInstalled()
+        {
+            DownloadAndInstall("zip", "1.0.0");
+            launcher.MakeSample("--package", "zip", "--game-version", "1.0.1");
+
+            CheckGameVersion(100);
+            launcher.Send("downloadGame");
+            launcher.WaitForGameStatus(GameInstallStatus.Installed);
+
+            AssertInstalled("1.0.1");
+        }
+
+        [Fact]
+        public void StartGame_RunsTheExeInItsFolder_AndWarnsWhenItIsMissing()
+        {
+            DownloadAndInstall("zip", "1.0.0");
+            string ranFile = Path.Combine(InstallDir, "game_ran.txt");
+
+            launcher.Send("startGame");
+            for (int i = 0; i < 100 && !File.Exists(ranFile); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.True(File.Exists(ranFile));
+            Assert.Contains($"\"{TrackEvent.EVENT_LauncherGame}\"", TrackedEvents);
+
+            File.Delete(Path.Combine(InstallDir, "Game.exe"));
+            launcher.Send("startGame");
+            JObject warning = launcher.WaitFor("warning");
+            Assert.Equal("MainForm.Error_GameExeMissing", (string)warning["actionData"]["message_lang"]);
+        }
+
+        [Fact]
+        public void DownloadedButNotUnpacked_IsUnpackedAtTheNextStart()
+        {
+            launcher.MakeSample("--package", "zip", "--game-version", "1.0.0");
+            CheckGameVersion(GameInstallStatus.NotInstalled);
+            foreach (string url in PackageUrls)
+            {
+                File.Copy(Path.Combine(launcher.DataDir, "files", Path.GetFileName(new Uri(url).LocalPath)), GameCommon.GetGameDownloadRealFilePath(url));
+            }
+            AppSettings.Instance.GameExeVersion = "1.0.0";
+            AppSettings.Instance.GameDownloadType = 0;
+            AppSettings.Instance.GameInstallStatus = (int)GameStatus.WaitingForUnzip;
+
+            CheckGameVersion((int)GameStatus.WaitingForUnzip);
+            launcher.WaitFor("unziping");
+            launcher.WaitForGameStatus(GameInstallStatus.Installed);
+            AssertInstalled("1.0.0");
+        }
+
+        [Fact]
+        public void PartAlreadyUnpacked_IsNeitherDownloadedNorUnpackedAgain()
+        {
+            launcher.MakeSample("--package", "zip", "--game-version", "1.0.0");
+            CheckGameVersion(GameInstallStatus.NotInstalled);
+            string firstPart = PackageUrls[0];
+            File.WriteAllText(Path.Combine(AppDir.GetAppCacheDir(), "extracted_files_record.txt"), GameCommon.GetGameDownloadRealFilePath(firstPart) + Environment.NewLine);
+
+            launcher.Send("downloadGame");
+            JObject downloading = launcher.WaitFor("downloading");
+            Assert.True((long)downloading["actionData"]["bytesReceived"] >= GameCommon.GetGameZipSizeFromUrl(firstPart));
+            launcher.WaitForGameStatus(GameInstallStatus.Installed);
+
+            // Only the second part was unpacked: the first part's files never arrived.
+            Assert.True(File.Exists(Path.Combine(InstallDir, "data", "version.txt")) ^ File.Exists(Path.Combine(InstallDir, "Game.exe")));
+        }
+
+        [Fact]
+        public void DamagedPackages_AreReportedWithTheirErrorKeys()
+        {
+            launcher.MakeSample("--package", "zip", "--game-version", "1.0.0");
+            CheckGameVersion(GameInstallStatus.NotInstalled);
+            string part = Path.Combine(launcher.DataDir, "files", Path.GetFileName(new Uri(PackageUrls[1]).LocalPath));
+            byte[] bytes = File.ReadAllBytes(part);
+            Array.Clear(bytes, 0, bytes.Length);
+            File.WriteAllBytes(part, bytes);
+            launcher.Send("downloadGame");
+            Assert.Equal("MultiExtractZip.Error_Unzip", (string)launcher.WaitFor("warning")["actionData"]["message_lang"]);
+
+            launcher.ResetGameState();
+            launcher.MakeSample("--package", "files", "--game-version", "1.0.0");
+            CheckGameVersion(GameInstallStatus.NotInstalled);
+            File.AppendAllText(Path.Combine(launcher.DataDir, "files", "game_1.0.0", "data", "version.txt"), "damaged");
+            launcher.Send("downloadGame");
+            Assert.Equal("MultiExtractFiles.Error_IllegalFiles", (string)launcher.WaitFor("warning")["actionData"]["message_lang"]);
+        }
+
+        [Fact]
+        public void TooLittleFreeSpace_WarnsAndDownloadsNothing()
+        {
+            launcher.MakeSample("--package", "zip", "--game-version", "1.0.0");
+            string resourceFile = Path.Combine(launcher.DataDir, "diff-update", "resource.json");
+            JObject resource = JObject.Parse(File.ReadAllText(resourceFile));
+            resource["data"]["fullPackage"]["packageSize"] = long.MaxValue / 2;
+            File.WriteAllText(resourceFile, resource.ToString());
+            CheckGameVersion(GameInstallStatus.NotInstalled);
+
+            launcher.Send("downloadGame");
+            Assert.Equal("MainForm.Error_DiskSpace", (string)launcher.WaitFor("warning")["actionData"]["message_lang"]);
+            Assert.Equal(GameInstallStatus.NotInstalled, AppSettings.Instance.GameInstallStatus);
+        }
+    }
+}
