@@ -129,8 +129,8 @@ namespace Rennevex.Launcher.Source.Utils
 
                 const string regPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
                 // Per-user Run key, so no admin rights are needed and only this user's logins are
-                // affected.
-                using var key = Registry.CurrentUser.OpenSubKey(regPath, writable: true);
+                // affected. CreateSubKey opens it for writing, or creates it if this user has none.
+                using var key = Registry.CurrentUser.CreateSubKey(regPath);
 
                 if (key == null)
                 {
@@ -372,6 +372,18 @@ namespace Rennevex.Launcher.Source.Utils
 
         public static void OpenWebInBrowser(string targetUrl)
         {
+            // Mono's shell execute does not hand a URL on to xdg-open (it gives up once the URL
+            // itself is not a program), so on Linux xdg-open is started directly.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                Process.Start(new ProcessStartInfo
+                {
+                    FileName = "xdg-open",
+                    Arguments = "\"" + targetUrl + "\"",
+                    UseShellExecute = false
+                });
+                return;
+            }
             Process.Start(new ProcessStartInfo
             {
                 FileName = targetUrl,
