@@ -138,7 +138,7 @@ namespace Rennevex.Stubs
             {
                 body = reader.ReadToEnd();
             }
-            LogRequest(path, body);
+            LogRequest(path, request.Headers["lang"], body);
 
             string file = MapPath(path, ".json");
             if (file == null || !File.Exists(file))
@@ -154,11 +154,12 @@ namespace Rennevex.Stubs
         }
 
         /// <summary>
-        /// One line per POST in requests.log: the path, a space, the body on one line.
+        /// One line per POST in requests.log: the path, " lang=" and the lang header, a space, the
+        /// body on one line.
         /// </summary>
-        private void LogRequest(string path, string body)
+        private void LogRequest(string path, string lang, string body)
         {
-            string line = path + " " + body.Replace("\r", " ").Replace("\n", " ") + Environment.NewLine;
+            string line = path + " lang=" + lang + " " + body.Replace("\r", " ").Replace("\n", " ") + Environment.NewLine;
             lock (logLock)
             {
                 File.AppendAllText(Path.Combine(dataDir, "requests.log"), line, new UTF8Encoding(false));
