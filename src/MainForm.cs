@@ -40,7 +40,9 @@ namespace Rennevex.Launcher
         private ExtractInterface extractor;
         private bool checksStarted;
         private bool exitRequested;
-        private string lastGameStatusJson;
+        // The last of these messages goes to the page again after a reload (language change).
+        private readonly Dictionary<string, string> lastStateMessages = new Dictionary<string, string>();
+        private static readonly string[] StateActions = { "gameStatus", "appUpdate", "bgVideo" };
 
         public MainForm()
         {
@@ -175,10 +177,9 @@ namespace Rennevex.Launcher
                 });
                 return;
             }
-            // A reload (language change) keeps the game state the page had.
-            if (lastGameStatusJson != null)
+            foreach (string json in lastStateMessages.Values.ToList())
             {
-                webView.CoreWebView2.PostWebMessageAsJson(lastGameStatusJson);
+                webView.CoreWebView2.PostWebMessageAsJson(json);
             }
             if (!checksStarted)
             {
@@ -495,9 +496,7 @@ namespace Rennevex.Launcher
 
         private void PostGameStatus(int installStatus, DownloadingInfo downloadingInfo = null)
         {
-            string json = ToActionJson("gameStatus", new GameStatusInfo { installStatus = installStatus, downloadingInfo = downloadingInfo });
-            lastGameStatusJson = json;
-            PostJson(json);
+            PostToWeb("gameStatus", new GameStatusInfo { installStatus = installStatus, downloadingInfo = downloadingInfo });
         }
 
         private void PostWarning(string messageKey)
@@ -508,17 +507,15 @@ namespace Rennevex.Launcher
 
         private void PostToWeb<T>(string actionName, T data)
         {
-            PostJson(ToActionJson(actionName, data));
-        }
-
-        private static string ToActionJson<T>(string actionName, T data)
-        {
-            return JsonConvert.SerializeObject(new WebActionInfo<T> { actionName = actionName, actionData = data });
-        }
-
-        private void PostJson(string json)
-        {
-            LauncherApplication.GetInstance().InvokeOnUiThread(() => webView.CoreWebView2?.PostWebMessageAsJson(json));
+            string json = JsonConvert.SerializeObject(new WebActionInfo<T> { actionName = actionName, actionData = data });
+            LauncherApplication.GetInstance().InvokeOnUiThread(() =>
+            {
+                if (StateActions.Contains(actionName))
+                {
+                    lastStateMessages[actionName] = json;
+                }
+                webView.CoreWebView2?.PostWebMessageAsJson(json);
+            });
         }
 
         #endregion
