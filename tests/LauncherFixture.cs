@@ -34,6 +34,12 @@ namespace Rennevex.Launcher.Tests
             MakeSample("--package", "zip");
             server = new StubServer(DataDir);
             server.Start(Port);
+            // A video left by an earlier run would count as already downloaded.
+            string videos = Path.Combine(Application.StartupPath, "runtimes", "web", "assets", "videos");
+            if (Directory.Exists(videos))
+            {
+                Directory.Delete(videos, true);
+            }
 
             output = new PageOutput(Console.Out);
             Console.SetIn(input);
@@ -49,7 +55,7 @@ namespace Rennevex.Launcher.Tests
             thread.SetApartmentState(ApartmentState.STA);
             thread.IsBackground = true;
             thread.Start();
-            WaitForLine(line => line.StartsWith("navigate: "));
+            WaitForNavigation();
             // The start's own checks (launcher update, then game state) end before any test runs.
             WaitFor("gameStatus");
         }
@@ -115,6 +121,31 @@ namespace Rennevex.Launcher.Tests
         public JObject WaitForGameStatus(int installStatus, int timeoutSeconds = 60)
         {
             return WaitFor("gameStatus", m => (int)m["actionData"]["installStatus"] == installStatus, timeoutSeconds);
+        }
+
+        /// <summary>
+        /// The next "navigate: uri" line of the WebView2 stand-in (the page loaded again).
+        /// </summary>
+        public string WaitForNavigation(int timeoutSeconds = 60)
+        {
+            return WaitForLine(line => line.StartsWith("navigate: "), timeoutSeconds);
+        }
+
+        /// <summary>
+        /// Polls the condition every 100 ms; false when it still fails after the timeout.
+        /// </summary>
+        public static bool WaitUntil(Func<bool> condition, int timeoutSeconds = 10)
+        {
+            var deadline = DateTime.Now.AddSeconds(timeoutSeconds);
+            while (!condition())
+            {
+                if (DateTime.Now > deadline)
+                {
+                    return false;
+                }
+                Thread.Sleep(100);
+            }
+            return true;
         }
 
         private string WaitForLine(Func<string, bool> match, int timeoutSeconds = 60)

@@ -35,6 +35,7 @@ namespace Rennevex.Launcher.Tests
         public void Start_WithoutTheWebView2Runtime_DimsShowsTheTipAndExits()
         {
             Environment.SetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER", Path.Combine(Path.GetTempPath(), "no-webview2-runtime"));
+            using var browser = new FakeBrowser();
             try
             {
                 MainForm form = null;
@@ -63,6 +64,7 @@ namespace Rennevex.Launcher.Tests
 
                 Assert.True(thread.Join(10000), "the launcher did not exit");
                 Assert.True(form.IsDisposed);
+                Assert.Equal("https://developer.microsoft.com/microsoft-edge/webview2/", browser.WaitForUrl());
             }
             finally
             {
