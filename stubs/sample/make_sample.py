@@ -65,11 +65,11 @@ def build_game(staging, version, filler_kb):
     shutil.copytree(os.path.join(HERE, "game", "data"), os.path.join(staging, "data"), dirs_exist_ok=True)
     write_bytes(os.path.join(staging, "data", "version.txt"), (version + "\n").encode("utf-8"))
     if filler_kb > 0:
-        filler, block = b"", version.encode("utf-8")
-        while len(filler) < filler_kb * 1024:
+        blocks, block = [], version.encode("utf-8")
+        for _ in range(filler_kb * 32):
             block = hashlib.sha256(block).digest()
-            filler += block
-        write_bytes(os.path.join(staging, "data", "filler.bin"), filler[:filler_kb * 1024])
+            blocks.append(block)
+        write_bytes(os.path.join(staging, "data", "filler.bin"), b"".join(blocks))
     files = []
     for root, _, names in os.walk(staging):
         for name in names:
