@@ -31,6 +31,40 @@ namespace Rennevex.Launcher.Tests
             Assert.Equal(AppSettings.Instance.Language_index, (int)settings["actionData"]["launcherLang"]);
         }
 
+        /// <summary>
+        /// config.ini beside the exe: its [Launcher] and [Game] values go into the settings at the
+        /// start, and in running type 3 the file is used once and deleted.
+        /// </summary>
+        [Fact]
+        public void ConfigIni_IsAppliedToTheSettings_AndUsedOnceInRunningType3()
+        {
+            string configPath = Path.Combine(Application.StartupPath, "config.ini");
+            string original = File.ReadAllText(configPath);
+            int language = AppSettings.Instance.Language_index;
+            try
+            {
+                File.WriteAllText(configPath, "[Launcher]\r\nrunningtype=3\r\nlanguage_index=2\r\ndownloadspeed=300\r\nnotification_enable=false\r\n[Game]\r\ngameversion=1.2.3\r\nstatus=1\r\n");
+                var manager = (SettingConfigManager)Activator.CreateInstance(typeof(SettingConfigManager), true);
+                manager.ReSetAppSettingByOutConfig().Wait();
+
+                Assert.Equal(2, AppSettings.Instance.Language_index);
+                Assert.Equal(300, AppSettings.Instance.DownloadSpeed);
+                Assert.False(AppSettings.Instance.NotificationsEnabled);
+                Assert.Equal("1.2.3", AppSettings.Instance.GameExeVersion);
+                Assert.Equal(1, AppSettings.Instance.GameInstallStatus);
+                Assert.False(File.Exists(configPath));
+                Assert.Equal("Rennevex Launcher", manager.GetManifest()["app_displayname"]);
+            }
+            finally
+            {
+                File.WriteAllText(configPath, original);
+                AppSettings.Instance.Language_index = language;
+                AppSettings.Instance.DownloadSpeed = 0;
+                AppSettings.Instance.NotificationsEnabled = true;
+                launcher.ResetGameState();
+            }
+        }
+
         [Fact]
         public void Start_WithoutTheWebView2Runtime_DimsShowsTheTipAndExits()
         {
