@@ -297,8 +297,8 @@ namespace Rennevex.Launcher
                 filesDownloader ??= new MultiFilesDownloader();
                 downloader = filesDownloader;
             }
-            downloader.downloadStartCallback = (bytesReceived, progress, speed, totleSize) => PostDownloading(bytesReceived, progress, speed, totleSize);
-            downloader.progressPerSecondCallback = (bytesReceived, progress, speed, totleSize) => PostDownloading(bytesReceived, progress, speed, totleSize);
+            downloader.downloadStartCallback = PostDownloading;
+            downloader.progressPerSecondCallback = PostDownloading;
             downloader.downloadPauseCallback = () => PostToWeb<object>("downloadPaused", null);
             downloader.downloadErrorCallback = (taskId, msg) => PostWarning(msg);
             downloader.downloadFinishCallback = () =>
