@@ -170,6 +170,15 @@ namespace Rennevex.Launcher.Tests
                 // The next polls get the same notice: it stays shown once.
                 Thread.Sleep(2500);
                 Assert.Equal(new[] { "Sample notice 1" }, ShownNotices());
+
+                // A click on its title opens the notice's link in the browser.
+                NotifyForm form = (NotifyForm)launcher.Form.Invoke(new Func<NotifyForm>(() => Application.OpenForms.OfType<NotifyForm>().Single()));
+                using (var browser = new FakeBrowser())
+                {
+                    MethodInfo onClick = typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance);
+                    form.Invoke(new Action(() => onClick.Invoke(form.Controls.OfType<Label>().First(), new object[] { EventArgs.Empty })));
+                    Assert.Equal((string)notice["linkUrl"], browser.WaitForUrl());
+                }
             }
             finally
             {

@@ -173,11 +173,7 @@ namespace Rennevex.Launcher.Source.Ui
             {
                 try
                 {
-                    Process.Start(new ProcessStartInfo
-                    {
-                        FileName = linkUri.AbsoluteUri,
-                        UseShellExecute = true
-                    });
+                    LauncherUtils.OpenWebInBrowser(linkUri.AbsoluteUri);
                 }
                 catch (Exception)
                 {
