@@ -143,6 +143,10 @@ namespace Rennevex.Launcher
                 {
                     PostToWeb("appUpdate", appVersionInfo);
                 }
+                else if (errorCode != 200)
+                {
+                    PostToWeb("networkError", $"Launcher version check failed : {errorCode}");
+                }
                 else
                 {
                     PostToWeb<object>("appIsNew", null);

@@ -201,6 +201,15 @@ namespace Rennevex.Launcher.Tests
         }
 
         [Fact]
+        public void FailedResourceRequest_AfterTheVersionCheck_IsReported()
+        {
+            launcher.MakeSample("--package", "zip", "--game-version", "1.0.0");
+            File.Delete(Path.Combine(launcher.DataDir, "diff-update", "resource.json"));
+            GamePlugin.GetInstance().CheckGameVersion(false);
+            launcher.WaitFor("networkError");
+        }
+
+        [Fact]
         public void TooLittleFreeSpace_WarnsAndDownloadsNothing()
         {
             launcher.MakeSample("--package", "zip", "--game-version", "1.0.0");

@@ -268,6 +268,12 @@ namespace Rennevex.Launcher.Tests
             {
                 launcher.Send("checkAppUpdate");
                 launcher.WaitFor("appIsNew");
+
+                // A reply without data, with a server-side error code, is answered as a failure.
+                File.WriteAllText(Path.Combine(launcher.DataDir, "pc", "launcher", "version.json"), "{\"code\":500,\"msg\":\"error\",\"data\":null}");
+                launcher.ClearMessages();
+                launcher.Send("checkAppUpdate");
+                launcher.WaitFor("networkError", timeoutSeconds: 10);
             }
             finally
             {

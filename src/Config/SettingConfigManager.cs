@@ -73,7 +73,7 @@ namespace Rennevex.Launcher.Config
         }
         /// <summary>
         /// Expects CRLF line endings; a file with bare LF line endings comes through as one line,
-        /// which has several '=' signs and so is dropped.
+        /// whose first key then takes all the rest as its value.
         /// </summary>
         private void loadManifest(string content)
         {
@@ -89,9 +89,9 @@ namespace Rennevex.Launcher.Config
                 // 忽略空行和注释行
                 if (!string.IsNullOrWhiteSpace(line) && !line.StartsWith("#"))
                 {
-                    var keyValue = line.Split('=');
-                    // Lines whose value contains '=' are skipped entirely, because splitting on
-                    // '=' then gives more than two parts.
+                    // Split at the first '=' only, so a value may itself contain '=', as a URL
+                    // with query parameters does.
+                    var keyValue = line.Split(new[] { '=' }, 2);
                     if (keyValue.Length == 2)
                     {
                         string key = keyValue[0].Trim();

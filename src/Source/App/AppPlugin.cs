@@ -76,7 +76,8 @@ namespace Rennevex.Launcher.Source.App
         /// <summary>
         /// This is a single-shot version check for the settings screen. It never retries, never
         /// switches host and never starts the video fetch. It reports through the separate setting
-        /// delegate, always with code 200.
+        /// delegate: code 200 with an answer, else the reply's own code (0 without a reply) or the
+        /// failed request's status code.
         /// </summary>
         public void CheckUpdateInServerFromSetting()
         {
@@ -95,10 +96,9 @@ namespace Rennevex.Launcher.Source.App
                     RennevexLogger.DebugLog("respStr : " + respStr);
 
                     var respond = JsonConvert.DeserializeObject<ApiResult<AppVersionInfo>>(respStr);
-                    // The "?." only covers respond. If data is null this still throws, and nothing
-                    // in this callback catches it. A failed request here is only logged; the
-                    // setting delegate is not called, and there is no retry.
-                    if (LauncherUtils.VersionContrast(respond?.data.latestVersion, LauncherUtils.GetExeVersion()))
+                    // A reply without data, e.g. a server-side error code, is no newer version. There
+                    // is no retry.
+                    if (LauncherUtils.VersionContrast(respond?.data?.latestVersion, LauncherUtils.GetExeVersion()))
                     {
                         RennevexLogger.InfoLog("Need to Update : " + respond.data.latestVersion);
                         appVersionInfo = respond.data;
@@ -106,13 +106,14 @@ namespace Rennevex.Launcher.Source.App
                     }
                     else
                     {
-                        appUpdateFromSettingDelegate?.Invoke(false, null, 200);
+                        appUpdateFromSettingDelegate?.Invoke(false, null, respond?.data == null ? respond?.code ?? 0 : 200);
                     }
 
                     return;
                 }
 
                 RennevexLogger.DebugLog("ex : " + ex?.Message);
+                appUpdateFromSettingDelegate?.Invoke(false, null, statusCode);
             }, "application/json", null, null, header, true);
         }
 

@@ -101,7 +101,7 @@ namespace Rennevex.Launcher.Source.Game
 
                         // An empty body or a missing latestVersion is treated as the server being
                         // offline, not as a network error, so no retry follows.
-                        if (apiResult.data == null || apiResult.data.isEmpty())
+                        if (apiResult?.data == null || apiResult.data.isEmpty())
                         {
                             RennevexLogger.DebugLog("CheckGameVersionWithRetry--apiResult.data is null", "");
                             NotifySeverError();
@@ -172,12 +172,12 @@ namespace Rennevex.Launcher.Source.Game
         }
 
         /// <summary>
-        /// Silent once a version info has been received, so a later failure does not replace a
+        /// Silent once a package has been received, so a later failure does not replace a
         /// screen that is already valid.
         /// </summary>
         private void NotifyNetError()
         {
-            if (gameVersionInfo == null)
+            if (gameVersionInfo?.currentPackageInfo == null)
             {
                 networkErrorHandler?.Invoke(this, "Game is offline");
             }
@@ -187,7 +187,7 @@ namespace Rennevex.Launcher.Source.Game
 
         private void NotifySeverError()
         {
-            if (gameVersionInfo == null)
+            if (gameVersionInfo?.currentPackageInfo == null)
             {
                 gameofflineHandler?.Invoke(this, "Game is offline");
             }
@@ -398,7 +398,7 @@ namespace Rennevex.Launcher.Source.Game
                 {
                     RennevexLogger.DebugLog("GetFullRes--respStr : " + respStr, "");
                     ApiResult<GameFileDownloadInfo>? apiResult = JsonConvert.DeserializeObject<ApiResult<GameFileDownloadInfo>>(respStr);
-                    if (apiResult.data == null || apiResult.data.isEmpty())
+                    if (apiResult?.data == null || apiResult.data.isEmpty())
                     {
                         RennevexLogger.InfoLog("GetFullRes--apiResult.data is null", "");
                         // Silent when a package is already known, so the earlier state is kept.
@@ -425,7 +425,7 @@ namespace Rennevex.Launcher.Source.Game
                         NotifyNetError();
                     }
                     // On a non-200 status with no exception, ex is null here.
-                    RennevexLogger.DebugLog("ex : " + ex.Message, "");
+                    RennevexLogger.DebugLog("ex : " + ex?.Message, "");
                 }
 
             };

@@ -35,7 +35,7 @@ namespace Rennevex.Launcher.Source.Ui
             StartPosition = FormStartPosition.CenterScreen;
 
             // Image.FromFile throws if the file is missing or unreadable, so the dialog cannot be
-            // built without it. The file stays open while the image exists.
+            // built without it. The file stays open until Dispose releases the image.
             backgroundImage = Image.FromFile(Path.Combine(Application.StartupPath, "Resources", "dialog_bg.png"));
 
             // 1.标题
@@ -85,8 +85,8 @@ namespace Rennevex.Launcher.Source.Ui
             sureButton.MouseEnter += SureButton_MouseEnter;
             sureButton.MouseLeave += SureButton_MouseLeave;
             sureButton.MouseDown += SureButton_MouseDown;
-            // The dialog closes with OK whether or not the action throws, so the result cannot
-            // tell a caller that the action failed; the error only goes to the console.
+            // The dialog closes with OK when the action ran, and with Abort when it threw; the
+            // error goes to the console.
             sureButton.Click += (o, e) =>
             {
                 try
@@ -98,7 +98,7 @@ namespace Rennevex.Launcher.Source.Ui
                 catch (Exception ex)
                 {
                     Console.WriteLine($@"执行确认动作时出错: {ex.Message}");
-                    DialogResult = DialogResult.OK;
+                    DialogResult = DialogResult.Abort;
                     this.Close();
                 }
             };
@@ -186,6 +186,10 @@ namespace Rennevex.Launcher.Source.Ui
             if (disposing && components != null)
             {
                 components.Dispose();
+            }
+            if (disposing)
+            {
+                backgroundImage?.Dispose();
             }
             base.Dispose(disposing);
         }

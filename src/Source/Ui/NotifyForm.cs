@@ -128,15 +128,21 @@ namespace Rennevex.Launcher.Source.Ui
             closeButton.MouseEnter += (s, e) =>
             {
                 BackColor = Color.Transparent;
+                var oldImage = closeButton.Image;
                 closeButton.Image = Image.FromFile(Path.Combine(Application.StartupPath, "Resources", "btn_close_hover.png"));
+                oldImage?.Dispose();
             };
             closeButton.MouseLeave += (s, e) =>
             {
+                var oldImage = closeButton.Image;
                 closeButton.Image = Image.FromFile(Path.Combine(Application.StartupPath, "Resources", "btn_close_normal.png"));
+                oldImage?.Dispose();
             };
             closeButton.MouseDown += (s, e) =>
             {
+                var oldImage = closeButton.Image;
                 closeButton.Image = Image.FromFile(Path.Combine(Application.StartupPath, "Resources", "btn_close_press.png"));
+                oldImage?.Dispose();
             };
             closeButton.Click += (s, e) =>
             {
@@ -146,9 +152,9 @@ namespace Rennevex.Launcher.Source.Ui
 
             // Set the location to the bottom right corner
             var workingArea = Screen.PrimaryScreen.WorkingArea;
-            // The position comes from the working area's size. For example, 1920x1040 gives (1460,
-            // 810).
-            this.Location = new Point(workingArea.Width - this.Width, workingArea.Height - this.Height);
+            // The position comes from the working area's bottom-right corner. For example, 1920x1040
+            // at the origin gives (1460, 810).
+            this.Location = new Point(workingArea.Right - this.Width, workingArea.Bottom - this.Height);
 
             // 使标题和内容具有可点击状态
             titleLabel.Click += (s, e) =>
@@ -207,6 +213,17 @@ namespace Rennevex.Launcher.Source.Ui
                 Application.OpenForms[0].ShowInTaskbar = true;
                 Application.OpenForms[0].Activate();
             }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            // The banner and the icon hold their files until they are disposed.
+            if (disposing)
+            {
+                backgroundImage?.Dispose();
+                iconImage?.Dispose();
+            }
+            base.Dispose(disposing);
         }
 
         protected override void OnPaint(PaintEventArgs e)

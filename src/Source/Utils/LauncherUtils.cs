@@ -44,7 +44,7 @@ namespace Rennevex.Launcher.Source.Utils
         /// </summary>
         /// <param name="url"></param>
         /// <returns></returns>
-        public static Boolean IsValiadURL(String url) => url != null && url.Length != 0 && url.Contains("http") && url.Contains("https");
+        public static Boolean IsValiadURL(String url) => url != null && url.Length != 0 && (url.Contains("http") || url.Contains("https"));
         /// <summary>
         /// 获取exe的版本
         /// </summary>
@@ -293,18 +293,16 @@ namespace Rennevex.Launcher.Source.Utils
 
         public static Image? ByteArrayToImage(byte[] byteArray)
         {
-            using (var ms = new MemoryStream(byteArray))
+            // A stream-backed Image needs its stream kept open for the image's lifetime, so ms is
+            // not disposed here; it holds only managed memory.
+            var ms = new MemoryStream(byteArray);
+            try
             {
-                try
-                {
-                    // A stream-backed Image needs its stream kept open; disposing ms here may
-                    // break later use of the image.
-                    return Image.FromStream(ms, true, true);
-                }
-                catch (ArgumentException)
-                {
-                    return null;
-                }
+                return Image.FromStream(ms, true, true);
+            }
+            catch (ArgumentException)
+            {
+                return null;
             }
         }
 
