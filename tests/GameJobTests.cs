@@ -198,6 +198,13 @@ namespace Rennevex.Launcher.Tests
             File.AppendAllText(Path.Combine(launcher.DataDir, "files", "game_1.0.0", "data", "version.txt"), "damaged");
             launcher.Send("downloadGame");
             Assert.Equal("MultiExtractFiles.Error_IllegalFiles", (string)launcher.WaitFor("warning")["actionData"]["message_lang"]);
+
+            // The file-list package's record database cannot be opened.
+            launcher.ResetGameState();
+            CheckGameVersion(GameInstallStatus.NotInstalled);
+            Directory.CreateDirectory(GameCommon.GetDbFilePath(GamePlugin.GetInstance().GetGameVersionInfo().currentPackageInfo.packageJson));
+            launcher.Send("downloadGame");
+            Assert.Equal("MultiFilesDownloader.Error_DownloadFiles", (string)launcher.WaitFor("warning", timeoutSeconds: 30)["actionData"]["message_lang"]);
         }
 
         [Fact]

@@ -50,19 +50,19 @@ internal class CurlMultiDownloader
         CURLOPT_WRITEFUNCTION = 20000 + 11, // 输出（数据写入）的回调函数
         CURLOPT_WRITEDATA = 10000 + 1, // 应用程序可设置这个选项以指定 write 回调函数的第四个参数值
         CURLOPT_PROGRESSFUNCTION = 20000 + 56, // 进度条的回调函数
-        CURLOPT_PROGRESSDATA = 10000 + 56, // 设置进度的数据
+        CURLOPT_PROGRESSDATA = 10000 + 57, // 设置进度的数据
         CURLOPT_NOPROGRESS = 43, // 为 0 表示开启进度表，为 1 表示屏蔽进度表
         CURLOPT_FOLLOWLOCATION = 52, // 设置重定位URL
         CURLOPT_MAXREDIRS = 68, // 最大重定向次数
         CURLOPT_SSL_VERIFYPEER = 64, // 设置为 1 检查证书的真实性
         CURLOPT_SSL_VERIFYHOST = 81, // 设置为 1，检查服务器SSL证书中是否存在一个公用名(common name)
         CURLOPT_TIMEOUT = 13,
-        CURLOPT_CONNECTTIMEOUT = 15,
-        CURLOPT_LOW_SPEED_LIMIT = 10009,
-        CURLOPT_LOW_SPEED_TIME = 10010,
+        CURLOPT_CONNECTTIMEOUT = 78,
+        CURLOPT_LOW_SPEED_LIMIT = 19,
+        CURLOPT_LOW_SPEED_TIME = 20,
         CURLOPT_USERAGENT = 10018,
         CURLOPT_RANGE = 10007,
-        CURLOPT_RESUME_FROM = 10019
+        CURLOPT_RESUME_FROM = 21
     }
 
     private enum CURLINFO
@@ -77,6 +77,8 @@ internal class CurlMultiDownloader
     private const int CURLM_CALL_MULTI_PERFORM = -1;
 
     private IntPtr multiHandle;
+    // The multi handle and the task map are not thread-safe: every use takes this lock.
+    private readonly object curlLock = new object();
     private Dictionary<string, DownloadTask> tasks;
     private bool isRunning;
     private Thread workerThread;
@@ -172,7 +174,10 @@ internal class CurlMultiDownloader
             ResumeOffset = resumeOffset,
             IsPaused = false
         };
-        tasks[taskId] = task;
+        lock (curlLock)
+        {
+            tasks[taskId] = task;
+        }
         return taskId;
     }
 
@@ -315,6 +320,7 @@ internal class CurlMultiDownloader
             // Pins the task so libcurl can hand it back through WRITEDATA and PROGRESSDATA. The
             // same pointer serves both callbacks.
             var handle = GCHandle.Alloc(task);
+            task.Handle = handle;
             var clientData = GCHandle.ToIntPtr(handle);
 
             curl_easy_setopt(task.EasyHandle, CURLoption.CURLOPT_WRITEFUNCTION, WriteFunction);
@@ -329,12 +335,16 @@ internal class CurlMultiDownloader
             // 2 makes libcurl check that the certificate name matches the host. Together with
             // VERIFYPEER, this keeps TLS verification fully on.
             curl_easy_setopt(task.EasyHandle, CURLoption.CURLOPT_SSL_VERIFYHOST, 2);
-            // A whole-transfer limit of 300 seconds. A larger package that is still arriving is
-            // cut off when this runs out.
-            curl_easy_setopt(task.EasyHandle, CURLoption.CURLOPT_TIMEOUT, 300);
+            // A stalled transfer, below 1 byte per second for 300 seconds, is aborted. There is no
+            // whole-transfer limit, so a large package that is still arriving is not cut off.
+            curl_easy_setopt(task.EasyHandle, CURLoption.CURLOPT_LOW_SPEED_LIMIT, 1);
+            curl_easy_setopt(task.EasyHandle, CURLoption.CURLOPT_LOW_SPEED_TIME, 300);
             curl_easy_setopt(task.EasyHandle, CURLoption.CURLOPT_USERAGENT, "Mozilla/5.0");
 
-            curl_multi_add_handle(multiHandle, task.EasyHandle);
+            lock (curlLock)
+            {
+                curl_multi_add_handle(multiHandle, task.EasyHandle);
+            }
             // StartTime is set after the handle is queued. The transfer only moves inside
             // curl_multi_perform on the worker thread, so no progress call can see an unset
             // StartTime.
@@ -368,8 +378,8 @@ internal class CurlMultiDownloader
     }
 
     /// <summary>
-    /// Only sets the flag. The transfer then ends on its next callback, and the file stays open
-    /// until StopDownloadTask.
+    /// Only sets the flag. The transfer then ends on its next callback, and the worker releases its
+    /// handle and file.
     /// </summary>
     public void PauseDownloadTask(string taskId)
     {
@@ -388,11 +398,15 @@ internal class CurlMultiDownloader
     {
         if (tasks.TryGetValue(taskId, out var task))
         {
-            if (task.EasyHandle != IntPtr.Zero)
+            lock (curlLock)
             {
-                curl_multi_remove_handle(multiHandle, task.EasyHandle);
-                curl_easy_cleanup(task.EasyHandle);
-                task.EasyHandle = IntPtr.Zero;
+                if (task.EasyHandle != IntPtr.Zero)
+                {
+                    curl_multi_remove_handle(multiHandle, task.EasyHandle);
+                    curl_easy_cleanup(task.EasyHandle);
+                    task.EasyHandle = IntPtr.Zero;
+                }
+                if (task.Handle.IsAllocated) task.Handle.Free();
             }
 
             task.FileStream?.Close();
@@ -407,7 +421,9 @@ internal class CurlMultiDownloader
     public void StopAllDownloads()
     {
         isRunning = false;
-        foreach (var taskId in new List<string>(tasks.Keys))
+        List<string> taskIds;
+        lock (curlLock) taskIds = new List<string>(tasks.Keys);
+        foreach (var taskId in taskIds)
             StopDownloadTask(taskId);
         workerThread?.Join(1000);
     }
@@ -422,19 +438,22 @@ internal class CurlMultiDownloader
         {
             int runningHandles;
             int mc;
-            do
+            lock (curlLock)
             {
-                mc = curl_multi_perform(multiHandle, out runningHandles);
-            } while (mc == CURLM_CALL_MULTI_PERFORM);
+                do
+                {
+                    mc = curl_multi_perform(multiHandle, out runningHandles);
+                } while (mc == CURLM_CALL_MULTI_PERFORM);
 
-            CheckCompletedTasks();
+                CheckCompletedTasks();
 
-            // Exits only when libcurl has no running transfers and no unpaused task still holds a
-            // handle.
-            if (runningHandles == 0 && !CheckAnyTaskActive())
-            {
-                isRunning = false;
-                break;
+                // Exits only when libcurl has no running transfers and no unpaused task still holds a
+                // handle.
+                if (runningHandles == 0 && !CheckAnyTaskActive())
+                {
+                    isRunning = false;
+                    break;
+                }
             }
 
             Thread.Sleep(100);
@@ -450,8 +469,8 @@ internal class CurlMultiDownloader
     }
 
     /// <summary>
-    /// Reads messages until the queue is empty, so completed-transfer messages are consumed and do
-    /// not pile up.
+    /// Reads messages until the queue is empty. A finished transfer (CURLMsg: msg, easy handle,
+    /// then its CURLcode) leaves the multi handle, closes its file and reports its result.
     /// </summary>
     private void CheckCompletedTasks()
     {
@@ -461,12 +480,28 @@ internal class CurlMultiDownloader
         do
         {
             msgPtr = curl_multi_info_read(multiHandle, out msgCount);
+            if (msgPtr == IntPtr.Zero || Marshal.ReadInt32(msgPtr) != CURLMSG_DONE) continue;
+            IntPtr easyHandle = Marshal.ReadIntPtr(msgPtr, IntPtr.Size);
+            int result = Marshal.ReadInt32(msgPtr, IntPtr.Size * 2);
+            foreach (var task in tasks.Values)
+            {
+                if (task.EasyHandle != easyHandle) continue;
+                curl_multi_remove_handle(multiHandle, easyHandle);
+                curl_easy_cleanup(easyHandle);
+                task.EasyHandle = IntPtr.Zero;
+                if (task.Handle.IsAllocated) task.Handle.Free();
+                task.FileStream?.Close();
+                task.FileStream = null;
+                // A paused task ends here too, through its write callback, but is not reported.
+                if (!task.IsPaused) task.CompleteCallback?.Invoke(task.TaskId, result == 0, result == 0 ? "" : $"curl error {result}");
+                break;
+            }
         } while (msgPtr != IntPtr.Zero);
     }
 
     /// <summary>
     /// Holds per-task state. EasyHandle is non-zero exactly while the task is started and not yet
-    /// stopped.
+    /// stopped or finished.
     /// </summary>
     private class DownloadTask
     {
@@ -474,6 +509,7 @@ internal class CurlMultiDownloader
         public string Url { get; set; }
         public string FilePath { get; set; }
         public IntPtr EasyHandle { get; set; }
+        public GCHandle Handle { get; set; }
         public FileStream FileStream { get; set; }
         public long ResumeOffset { get; set; }
         public DateTime StartTime { get; set; }

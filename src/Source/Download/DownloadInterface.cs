@@ -36,9 +36,9 @@ internal abstract class DownloadInterface
     public MultiDownloadStartCallback downloadStartCallback { set; get; }
     /// <summary>
     /// Two thirds of the logical cores, capped at 15. With 8 cores, 16/3 = 5; with 32 cores, 21 is
-    /// capped to 15; with 1 core the value is 0.
+    /// capped to 15; with 1 core 2/3 = 0 is raised to 1, so a queue still starts its tasks.
     /// </summary>
-    protected int maxConcurrency = Math.Min(15, (Environment.ProcessorCount * 2) / 3);
+    protected int maxConcurrency = Math.Max(1, Math.Min(15, (Environment.ProcessorCount * 2) / 3));
 
     protected long bytesTotal;
     protected long bytesReceived;

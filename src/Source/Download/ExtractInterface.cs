@@ -20,10 +20,10 @@ internal abstract class ExtractInterface
     public delegate void MultiUnzipStartCallback();
 
     /// <summary>
-    /// Same rule as DownloadInterface: two thirds of the cores, at most 15, and 0 on a single-core
-    /// machine.
+    /// Same rule as DownloadInterface: two thirds of the cores, at most 15, and at least 1 on a
+    /// single-core machine.
     /// </summary>
-    protected int maxConcurrency = Math.Min(15, (Environment.ProcessorCount * 2) / 3);
+    protected int maxConcurrency = Math.Max(1, Math.Min(15, (Environment.ProcessorCount * 2) / 3));
     public MultiUnZipProgressCallback multiUnZipProgressCallback { set; get; }
     public MultiUnZipFinishCallback multiUnZipFinishCallback { set; get; }
     public MultiUnzipErrorCallback multiUnzipErrorCallback { set; get; }

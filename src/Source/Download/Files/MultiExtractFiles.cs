@@ -79,6 +79,7 @@ class MultiExtractFiles : ExtractInterface
         catch (Exception ex)
         {
             RennevexLogger.ErrorLog("VerifyFilesIntegrity Exception: " + ex.Message);
+            IsWorking = false;
             HandleVerificationError("MultiExtractFiles.Error_VerifyUnknow");
         }
     }

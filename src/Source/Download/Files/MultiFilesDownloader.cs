@@ -165,55 +165,67 @@ namespace Rennevex.Launcher.Source.Download.Files
             MixDBAndJsonFileData();
         }
 
+        /// <summary>
+        /// Neither caller awaits this, so a failure of the record database is reported here.
+        /// </summary>
         private async Task MixDBAndJsonFileData()
         {
             bytesReceived = 0;
-            using (downloadDbContext = new DownloadDbContext(GameCommon.GetDbFilePath(m_gameVersionInfo.currentPackageInfo.packageJson)))
+            try
             {
-                downloadDbContext.Database.EnsureCreated(); // 确保数据库表格已创建
+                using (downloadDbContext = new DownloadDbContext(GameCommon.GetDbFilePath(m_gameVersionInfo.currentPackageInfo.packageJson)))
+                {
+                    downloadDbContext.Database.EnsureCreated(); // 确保数据库表格已创建
 
-                var allDBFileInfo = await downloadDbContext.multiFilesInfo.ToListAsync();
-                // If the database holds as many records as the file list has entries, everything
-                // counts as downloaded and nothing is queued. Only the counts are compared here,
-                // not the individual entries.
-                if (allDBFileInfo.Count == filesFromJson.smallFilesInfo.Count)
-                {
-                    RennevexLogger.InfoLog("数据库中已经存在相同的数据，且数量一致，证明可能已经下载过了");
-                    // Except compares the two lists with the element type's default equality.
-                    // Duplicates in the first list are also collapsed.
-                    needToDownloadFileInfo = new List<MultiFilesInfo>();
-                }
-                else
-                {
-                    needToDownloadFileInfo = ComputerNotDownloadFileInfo(filesFromJson.smallFilesInfo, allDBFileInfo);
-                    // An empty difference while the counts differ means the comparison could not
-                    // be trusted, so the whole list is queued again. Files already correct on disk
-                    // are skipped later by the MD5 check in CreateDownloadTask.
+                    var allDBFileInfo = await downloadDbContext.multiFilesInfo.ToListAsync();
+                    // If the database holds as many records as the file list has entries, everything
+                    // counts as downloaded and nothing is queued. Only the counts are compared here,
+                    // not the individual entries.
+                    if (allDBFileInfo.Count == filesFromJson.smallFilesInfo.Count)
+                    {
+                        RennevexLogger.InfoLog("数据库中已经存在相同的数据，且数量一致，证明可能已经下载过了");
+                        // Except compares the two lists with the element type's default equality.
+                        // Duplicates in the first list are also collapsed.
+                        needToDownloadFileInfo = new List<MultiFilesInfo>();
+                    }
+                    else
+                    {
+                        needToDownloadFileInfo = ComputerNotDownloadFileInfo(filesFromJson.smallFilesInfo, allDBFileInfo);
+                        // An empty difference while the counts differ means the comparison could not
+                        // be trusted, so the whole list is queued again. Files already correct on disk
+                        // are skipped later by the MD5 check in CreateDownloadTask.
+                        if (needToDownloadFileInfo == null || needToDownloadFileInfo.Count == 0)
+                        {
+                            RennevexLogger.InfoLog($"[needToDownloadFileInfo] compare error!");
+                            needToDownloadFileInfo = filesFromJson.smallFilesInfo;
+                        }
+                    }
+
                     if (needToDownloadFileInfo == null || needToDownloadFileInfo.Count == 0)
                     {
-                        RennevexLogger.InfoLog($"[needToDownloadFileInfo] compare error!");
-                        needToDownloadFileInfo = filesFromJson.smallFilesInfo;
+                        NotifyDownloadFinish();
+                        Is_Downloading = false;
                     }
-                }
+                    else
+                    {
+                        RennevexLogger.InfoLog($"need to download fils count：{needToDownloadFileInfo.Count}");
+                        // Progress resumes from what the database already records. The byte counters
+                        // start at the total size of recorded files that are not queued again (a queued
+                        // file adds its size when it is found intact or downloaded), and the package's
+                        // real size is the denominator.
+                        bytesLastSecond = allDBFileInfo.Except(needToDownloadFileInfo).Sum(f => f.size);
+                        bytesReceived = bytesLastSecond;
+                        bytesTotal = m_gameVersionInfo.currentPackageInfo.packageRealSize;
 
-                if (needToDownloadFileInfo == null || needToDownloadFileInfo.Count == 0)
-                {
-                    NotifyDownloadFinish();
-                    Is_Downloading = false;
+                        StartDownloadMultiFiles(needToDownloadFileInfo);
+                    }
+                    allDBFileInfo.Clear();
                 }
-                else
-                {
-                    RennevexLogger.InfoLog($"need to download fils count：{needToDownloadFileInfo.Count}");
-                    // Progress resumes from what the database already records. The byte counters
-                    // start at the total size of recorded files, and the package's real size is
-                    // the denominator.
-                    bytesLastSecond = allDBFileInfo.Sum(f => f.size);
-                    bytesReceived = bytesLastSecond;
-                    bytesTotal = m_gameVersionInfo.currentPackageInfo.packageRealSize;
-
-                    StartDownloadMultiFiles(needToDownloadFileInfo);
-                }
-                allDBFileInfo.Clear();
+            }
+            catch (Exception ex)
+            {
+                RennevexLogger.ErrorLog("MixDBAndJsonFileData Exception: " + ex.Message);
+                NotifyDownloadError(string.Empty, "MultiFilesDownloader.Error_DownloadFiles");
             }
         }
 
@@ -297,12 +309,17 @@ namespace Rennevex.Launcher.Source.Download.Files
                     try
                     {
                         // Awaiting the finished task rethrows its exception. Cancellation is
-                        // swallowed, and any other exception leaves this loop.
+                        // swallowed; any other exception is reported and the queue goes on.
                         await completedTask; // 传播任务异常
                     }
                     catch (OperationCanceledException)
                     {
                         RennevexLogger.DebugLog("下载任务被取消"); // 正常取消，不视为错误
+                    }
+                    catch (Exception ex)
+                    {
+                        RennevexLogger.ErrorLog("下载任务异常：" + ex.Message);
+                        InvokeOnUiThread(() => NotifyDownloadError(string.Empty, "MultiFilesDownloader.Error_DownloadFiles"));
                     }
                     RennevexLogger.DebugLog($"队列进度：{completedCount}/{totalCount}，队列剩余：{downloadQueue.Count}，活动任务：{activeTasks.Count}");
                 }
@@ -415,6 +432,8 @@ namespace Rennevex.Launcher.Source.Download.Files
                 //先处理  下载完成但是文件已经存在的情况
                 if (!fileExists && !RenameSavePathFileToRealFile(multiFilesInfo))
                 {
+                    // The failure path counts this file again.
+                    downloadCompleteCount--;
                     DownloadCompleteCallback(downloadTaskId, multiFilesInfo, string.Empty, 206, "Rename SavePathFile ToRealFile Fail!");
                     return;
                 }
@@ -593,6 +612,7 @@ namespace Rennevex.Launcher.Source.Download.Files
             if (Is_ByteWriteToFile)
                 return;
             _lastSpeedCheckTime = DateTime.Now;
+            _lastDownloadedBytes = bytesReceived;
             bytesTotal = m_gameVersionInfo.currentPackageInfo.packageRealSize;
             downloadStartCallback?.Invoke(bytesReceived, Math.Round(bytesReceived * 100.0 / bytesTotal, 2), 0, bytesTotal);
             Is_ByteWriteToFile = true;
