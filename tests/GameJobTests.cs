@@ -205,6 +205,15 @@ namespace Rennevex.Launcher.Tests
             Directory.CreateDirectory(GameCommon.GetDbFilePath(GamePlugin.GetInstance().GetGameVersionInfo().currentPackageInfo.packageJson));
             launcher.Send("downloadGame");
             Assert.Equal("MultiFilesDownloader.Error_DownloadFiles", (string)launcher.WaitFor("warning", timeoutSeconds: 30)["actionData"]["message_lang"]);
+
+            // An empty file left where a 7z part goes: the part cannot take its name, and after the
+            // retries the download reports the error.
+            launcher.ResetGameState();
+            launcher.MakeSample("--package", "zip", "--game-version", "1.0.0");
+            CheckGameVersion(GameInstallStatus.NotInstalled);
+            File.WriteAllText(GameCommon.GetGameDownloadRealFilePath(PackageUrls[0]), "");
+            launcher.Send("downloadGame");
+            Assert.Equal("MultiFilesDownloader.Error_DownloadFiles", (string)launcher.WaitFor("warning", timeoutSeconds: 30)["actionData"]["message_lang"]);
         }
 
         [Fact]

@@ -70,8 +70,12 @@ namespace Rennevex.Launcher.Source.Download
             
             RennevexLogger.InfoLog("this zippackage size ：" + filesTotalSize);
             multiUnzipStartCallback?.Invoke();
-            // Dequeue throws on an empty queue, so starting with every archive missing raises an
-            // exception here.
+            // With every archive missing there is nothing to extract; each was reported above.
+            if (unZipTaskQueue.Count == 0)
+            {
+                IsWorking = false;
+                return;
+            }
             StartUnZipFiles();
         }
 
@@ -84,7 +88,7 @@ namespace Rennevex.Launcher.Source.Download
 
         /// <summary>
         /// async void: exceptions thrown before the first await or inside UnzipFail are not
-        /// observed by any caller.
+        /// observed by any caller; an extraction failure is reported through UnzipFail.
         /// </summary>
         private async void ExtractorZip(string archivePath)
         {
@@ -145,11 +149,19 @@ namespace Rennevex.Launcher.Source.Download
         private void UnzipFail(string archivePath, Exception ex)
         {
             RennevexLogger.ErrorLog("Unzip " + archivePath + " fail, Exception：" + ex.Message);
+            // The remaining archives are not extracted; the run ends here with the error.
+            failTask.Add(archivePath);
+            IsWorking = false;
+            LauncherApplication.GetInstance().InvokeOnUiThread(() =>
+            {
+                multiUnzipErrorCallback?.Invoke(archivePath, "MultiExtractZip.Error_Unzip");
+            });
         }
 
         private void InstallGameFinish()
         {
             RennevexLogger.InfoLog("Unzip Finish");
+            IsWorking = false;
             multiUnZipFinishCallback?.Invoke();
         }
     }

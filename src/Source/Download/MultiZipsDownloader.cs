@@ -103,6 +103,7 @@ namespace Rennevex.Launcher.Source.Download
             // starting any task.
             if (needToDownloadUrls.Count == 0)
             {
+                GameCommon.UpdateGameStatusInCache((int)TaskStatus.ZipDownloaded);
                 NotifyDownloadFinish();
                 Is_Downloading = false;
                 return;
@@ -128,6 +129,8 @@ namespace Rennevex.Launcher.Source.Download
 
                 Task downloadTask = Task.Run(async () =>
                 {
+                    // At most maxConcurrentDownloads parts download at once; the others wait here.
+                    await semaphore.WaitAsync();
                     try
                     {
                         // Every callback is marshalled to the UI thread, so the counters and maps
@@ -164,7 +167,12 @@ namespace Rennevex.Launcher.Source.Download
         {
             if (errorCode == 200)
             {
-                RenameSavePathFileToRealFile(downloadTaskId, savePath);
+                // A part whose temp file cannot take its real name has failed.
+                if (!RenameSavePathFileToRealFile(downloadTaskId, savePath))
+                {
+                    DownloadCompleteCallback(downloadTaskId, savePath, 206, "Rename SavePathFile ToRealFile Fail!");
+                    return;
+                }
 
                 if (downloadMap.ContainsKey(downloadTaskId))
                 {
@@ -185,11 +193,12 @@ namespace Rennevex.Launcher.Source.Download
                 {
                     downloadFailMap.Add(downloadTaskId, errorMsg);
                 }
-
+                downloadMap.Remove(downloadTaskId);
+                downloadCancleTokenMap.Remove(downloadTaskId);
             }
 
-            // Only successful tasks are removed from downloadMap, so this runs once no successful
-            // task remains outstanding.
+            // Finished and failed tasks both leave downloadMap, so this runs once no task remains
+            // outstanding.
             if (downloadMap.Count == 0)
             {
                 if (downloadFailMap.Count == 0)
@@ -316,6 +325,7 @@ namespace Rennevex.Launcher.Source.Download
 
         private void NotifyDownloadError(string taskId, string msg)
         {
+            downloadErrorCallback?.Invoke(taskId, msg);
         }
 
         private void NotifyDownloadStop()

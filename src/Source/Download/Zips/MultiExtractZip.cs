@@ -327,6 +327,8 @@ namespace Rennevex.Launcher.Source.Download.Zips
             try
             {
                 int initialTaskCount = unZipTaskQueue.Count;
+                // This run's own token: a later run replaces the field.
+                CancellationToken token = cancellationTokenSource.Token;
                 RennevexLogger.InfoLog($"开始多线程解压，初始任务数：{initialTaskCount}", "");
 
                 // 启动多个解压任务
@@ -343,12 +345,21 @@ namespace Rennevex.Launcher.Source.Download.Zips
                 await Task.WhenAll(extractTasks);
 
                 RennevexLogger.InfoLog($"所有解压任务已完成，成功：{finishTask.Count}，失败：{failTask.Count}，初始任务数：{initialTaskCount}", "");
+
+                // A stopped run is neither finished nor failed: its archives and record stay for the
+                // next start, which may begin now that every worker has ended.
+                if (token.IsCancellationRequested)
+                {
+                    RennevexLogger.InfoLog("解压任务已停止", "");
+                    IsWorking = false;
+                    return;
+                }
                 
                 // 安全检查
                 if (finishTask.Count + failTask.Count == initialTaskCount)
                 {
                     // Completion is reported even when the counts disagree, so the caller always
-                    // receives a finish or an error callback.
+                    // receives a finish or an error callback. A stopped run returned above.
                     InstallGameFinish();
                 }
                 else
@@ -417,6 +428,7 @@ namespace Rennevex.Launcher.Source.Download.Zips
         {
             // 解压成功后删除压缩文件
             DeleteSuccessfullyExtractedFiles();
+            IsWorking = false;
             
             // 触发解压成功回调
             multiUnZipFinishCallback?.Invoke();
@@ -484,11 +496,10 @@ namespace Rennevex.Launcher.Source.Download.Zips
             {
                 // 取消所有任务
                 cancellationTokenSource?.Cancel();
-                    
-                // The flag is cleared right away, so StartExtract can be called again while the
-                // cancelled workers are still finishing.
-                IsWorking = false;
-                
+
+                // IsWorking is cleared by the run once its cancelled workers have ended, so a new
+                // StartExtract cannot replace the queue, semaphore and failure map under them.
+
                 // 记录停止日志
                 RennevexLogger.InfoLog("解压任务已停止", "");
             }

@@ -227,7 +227,7 @@ namespace Rennevex.Launcher.Source.Download.Zips
                {
                    InvokeOnUiThread(() =>
                    {
-                       DownloadFailedCallback(id, ex);
+                       DownloadFailedCallback(id, ex, downloadUrl);
                    });
                },
                _downloadCts.Token);
@@ -242,7 +242,7 @@ namespace Rennevex.Launcher.Source.Download.Zips
         /// </summary>
         /// <param name="downloadTaskId"></param>
         /// <param name="ex"></param>
-        private void DownloadFailedCallback(string downloadTaskId, Exception ex)
+        private void DownloadFailedCallback(string downloadTaskId, Exception ex, string downloadUrl)
         {
             RennevexLogger.InfoLog("文件下载异常 downloadTaskId：" + downloadTaskId);
             // Sends the exception's message, type and HResult to analytics, tagged with the task
@@ -251,9 +251,9 @@ namespace Rennevex.Launcher.Source.Download.Zips
             {
                 {TrackEvent.EVENT_Result_Msg,$"{ex.Message} - {ex.GetType()}  - {ex.HResult}" },{TrackEvent.Exception_Location,"DownloadFailedCallback-"+downloadTaskId}
             });
-            // A code other than 200 marks a failure. The empty URL string is what gets added to
+            // A code other than 200 marks a failure. The URL is what gets added to
             // downloadErrorFiles.
-            DownloadCompleteCallback(downloadTaskId, "", "", 206, ex.Message);
+            DownloadCompleteCallback(downloadTaskId, "", downloadUrl, 206, ex.Message);
         }
 
         /// <summary>
@@ -267,10 +267,11 @@ namespace Rennevex.Launcher.Source.Download.Zips
             if (errorCode == 200)
             {
                 // If the move from the temp path fails, the call re-enters as a failure. That
-                // increments downloadCompleteCount a second time for the same file.
+                // increments downloadCompleteCount again for the same file, so it is taken back.
                 if (RenameSavePathFileToRealFile(savePath, downloadUrl) == false)
                 {
-                    DownloadCompleteCallback(downloadTaskId, savePath, string.Empty, 206, "Rename SavePathFile ToRealFile Fail!");
+                    downloadCompleteCount--;
+                    DownloadCompleteCallback(downloadTaskId, savePath, downloadUrl, 206, "Rename SavePathFile ToRealFile Fail!");
                     return;
                 }
                 // Removed so that needToDownloadUrls holds only the URLs that still need
@@ -285,7 +286,7 @@ namespace Rennevex.Launcher.Source.Download.Zips
                     {
                         foreach (var file in downloadErrorFiles)
                         {
-                            RennevexLogger.InfoLog("this is file" + downloadTaskId + " downlaod error!");
+                            RennevexLogger.InfoLog("this is file" + file + " downlaod error!");
                         }
                         // At least one file failed. The whole run is reported as an error even
                         // though the other files were saved.
@@ -310,7 +311,7 @@ namespace Rennevex.Launcher.Source.Download.Zips
                 {
                     foreach (var file in downloadErrorFiles)
                     {
-                        RennevexLogger.InfoLog("this is file" + downloadTaskId + " downlaod error!");
+                        RennevexLogger.InfoLog("this is file" + file + " downlaod error!");
                     }
                     NotifyDownloadError(string.Empty, "MultiFilesDownloader.Error_DownloadFiles");
                 }
@@ -346,6 +347,7 @@ namespace Rennevex.Launcher.Source.Download.Zips
             }
             RennevexLogger.DebugLog("Download task start, downloadTaskId:  " + downloadTaskId);
             _lastSpeedCheckTime = System.DateTime.Now;
+            _lastDownloadedBytes = bytesReceived;
             bytesTotal = m_gameVersionInfo.currentPackageInfo.packageSize; //总字节数
             // The percentage is rounded to 2 decimals. For example, 250 of 1000 bytes reports
             // 25.00.

@@ -237,7 +237,7 @@ namespace Rennevex.Launcher.Source.Download.Zips
                {
                    InvokeOnUiThread(() =>
                    {
-                       DownloadFailedCallback(id, ex);
+                       DownloadFailedCallback(id, ex, downloadUrl);
                    });
                },
                _downloadCts.Token);
@@ -250,16 +250,16 @@ namespace Rennevex.Launcher.Source.Download.Zips
         /// </summary>
         /// <param name="downloadTaskId"></param>
         /// <param name="ex"></param>
-        private void DownloadFailedCallback(string downloadTaskId, Exception ex)
+        private void DownloadFailedCallback(string downloadTaskId, Exception ex, string downloadUrl)
         {
             RennevexLogger.InfoLog("DownloadFailedCallback downloadTaskId：" + downloadTaskId);
             ThinkingPCSDKManager.getInstance().TrackEvent(TrackEvent.EVENT_Exception, new Dictionary<string, object>()
             {
                 {TrackEvent.EVENT_Result_Msg,$"{ex.Message} - {ex.GetType()}  - {ex.HResult}" },{TrackEvent.Exception_Location,"DownloadFailedCallback-"+downloadTaskId}
             });
-            // Counted as a failure through the complete callback. The empty URL is what is
-            // recorded in downloadErrorFiles.
-            DownloadCompleteCallback(downloadTaskId, "", "", 206, ex.Message);
+            // Counted as a failure through the complete callback, which records the URL in
+            // downloadErrorFiles.
+            DownloadCompleteCallback(downloadTaskId, "", downloadUrl, 206, ex.Message);
         }
 
         /// <summary>
@@ -271,10 +271,11 @@ namespace Rennevex.Launcher.Source.Download.Zips
             if (errorCode == 200)
             {
                 // A failed move from the temp path to the real path is treated as a download
-                // failure. This counts the file a second time.
+                // failure. The failure path counts the file again, so this count is taken back.
                 if (RenameSavePathFileToRealFile(savePath, downloadUrl) == false)
                 {
-                    DownloadCompleteCallback(downloadTaskId, savePath, string.Empty, 206, "Rename SavePathFile ToRealFile Fail!");
+                    downloadCompleteCount--;
+                    DownloadCompleteCallback(downloadTaskId, savePath, downloadUrl, 206, "Rename SavePathFile ToRealFile Fail!");
                     return;
                 }
                 needToDownloadUrls?.Remove(downloadUrl);
@@ -287,7 +288,7 @@ namespace Rennevex.Launcher.Source.Download.Zips
                     {
                         foreach (var file in downloadErrorFiles)
                         {
-                            RennevexLogger.DebugLog("this is file" + downloadTaskId + " downlaod error!");
+                            RennevexLogger.DebugLog("this is file" + file + " downlaod error!");
                         }
                         NotifyDownloadError(string.Empty, "MultiFilesDownloader.Error_DownloadFiles");
                         return;
@@ -348,6 +349,7 @@ namespace Rennevex.Launcher.Source.Download.Zips
             }
             RennevexLogger.DebugLog("Download task start, downloadTaskId:  " + downloadTaskId);
             _lastSpeedCheckTime = System.DateTime.Now;
+            _lastDownloadedBytes = bytesReceived;
             bytesTotal = m_gameVersionInfo.currentPackageInfo.packageSize; //总字节数
             downloadStartCallback?.Invoke(bytesReceived, Math.Round(bytesReceived * 100.0 / bytesTotal, 2), 0, bytesTotal);
             Is_ByteWriteToFile = true;
