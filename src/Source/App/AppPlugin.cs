@@ -406,7 +406,12 @@ namespace Rennevex.Launcher.Source.App
                 if (serverVideomd5.Equals(currentMd5))
                 {
                     //下载成功，将.temp文件改名成.mp4文件
-                    RenameSavePathFileToRealFile(LauncherUtils.GetVideoFilePathByUrl(posterVideoInfo.versionVideoUrl), savePath);
+                    // Without the final file there is nothing to show: a failed rename takes the
+                    // failure path below.
+                    if (!RenameSavePathFileToRealFile(LauncherUtils.GetVideoFilePathByUrl(posterVideoInfo.versionVideoUrl), savePath))
+                    {
+                        throw new IOException("Rename video temp file fail!");
+                    }
                     // The error counter is reset before the UI update, so one good download
                     // restores the full error allowance.
                     videoDownloadErrorCount = 0;
@@ -453,9 +458,8 @@ namespace Rennevex.Launcher.Source.App
         {
             try
             {
-                // File.Move throws if realFile already exists. In that case the failure is only
-                // logged and false is returned; the caller does not check the result and still
-                // updates the settings.
+                // File.Move throws if realFile already exists. In that case the failure is
+                // logged and false is returned; the caller then counts a failed download.
                 File.Move(savePath, realFile);
                 return true;
             }
