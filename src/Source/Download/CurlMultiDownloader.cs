@@ -400,19 +400,28 @@ internal class CurlMultiDownloader
         {
             lock (curlLock)
             {
-                if (task.EasyHandle != IntPtr.Zero)
-                {
-                    curl_multi_remove_handle(multiHandle, task.EasyHandle);
-                    curl_easy_cleanup(task.EasyHandle);
-                    task.EasyHandle = IntPtr.Zero;
-                }
-                if (task.Handle.IsAllocated) task.Handle.Free();
+                ReleaseTask(task);
             }
-
-            task.FileStream?.Close();
-            task.FileStream = null;
             task.StopCallback?.Invoke(task.TaskId);
         }
+    }
+
+    /// <summary>
+    /// Takes the task's easy handle out of the multi handle and frees it, unpins the task and
+    /// closes its file. Callers hold curlLock.
+    /// </summary>
+    private void ReleaseTask(DownloadTask task)
+    {
+        if (task.EasyHandle != IntPtr.Zero)
+        {
+            curl_multi_remove_handle(multiHandle, task.EasyHandle);
+            curl_easy_cleanup(task.EasyHandle);
+            task.EasyHandle = IntPtr.Zero;
+        }
+        if (task.Handle.IsAllocated) task.Handle.Free();
+
+        task.FileStream?.Close();
+        task.FileStream = null;
     }
 
     /// <summary>
@@ -486,12 +495,7 @@ internal class CurlMultiDownloader
             foreach (var task in tasks.Values)
             {
                 if (task.EasyHandle != easyHandle) continue;
-                curl_multi_remove_handle(multiHandle, easyHandle);
-                curl_easy_cleanup(easyHandle);
-                task.EasyHandle = IntPtr.Zero;
-                if (task.Handle.IsAllocated) task.Handle.Free();
-                task.FileStream?.Close();
-                task.FileStream = null;
+                ReleaseTask(task);
                 // A paused task ends here too, through its write callback, but is not reported.
                 if (!task.IsPaused) task.CompleteCallback?.Invoke(task.TaskId, result == 0, result == 0 ? "" : $"curl error {result}");
                 break;

@@ -150,7 +150,6 @@ namespace Rennevex.Launcher.Source.Download
         {
             RennevexLogger.ErrorLog("Unzip " + archivePath + " fail, Exception：" + ex.Message);
             // The remaining archives are not extracted; the run ends here with the error.
-            failTask.Add(archivePath);
             IsWorking = false;
             LauncherApplication.GetInstance().InvokeOnUiThread(() =>
             {
