@@ -44,14 +44,14 @@ namespace Rennevex.Launcher.App
         {
             // Log level must be read before RennevexLogger.Init so that startup logging uses it; the
             // default "2" is cast straight to the enum.
-            RennevexLogger.RennevexLoggerLevel dEV = (RennevexLogger.RennevexLoggerLevel)Convert.ToInt32(
+            RennevexLogger.RennevexLoggerLevel logLevel = (RennevexLogger.RennevexLoggerLevel)Convert.ToInt32(
                                 SettingConfigManager.GetInstance().GetValueFromConfig(
                                 "Launcher",
                                 "loglevel",
                                 "2"
                                 )
                                 );
-            RennevexLogger.Init("logs/app-.log", dEV);
+            RennevexLogger.Init("logs/app-.log", logLevel);
             RennevexLogger.InfoLog($"Application Version : {LauncherUtils.GetExeVersion()}");
 
 
@@ -71,7 +71,7 @@ namespace Rennevex.Launcher.App
                 "debugmode",
                 "false")
                 );
-            RennevexLogger.InfoLog($"Application Strat Running - {runningType} {dEV} {isDebugMode} {deviceInfo.deviceId}");
+            RennevexLogger.InfoLog($"Application Strat Running - {runningType} {logLevel} {isDebugMode} {deviceInfo.deviceId}");
             // Language must be settled before analytics and UI setup read font or language index.
             InitLangIndexAndFont();
             InitDataTrackSDK();
@@ -198,16 +198,15 @@ namespace Rennevex.Launcher.App
         /// </summary>
         public AppSettingsInfo GetAppSettingsInfo()
         {
-            string _appDisplayName = SettingConfigManager.GetInstance().GetManifest()["app_displayname"];
-            int clickClose_Up_Type = Launcher.Config.AppSettings.Instance.Close_tpye;
+            string appDisplayName = SettingConfigManager.GetInstance().GetManifest()["app_displayname"];
             AppSettingsInfo appSettingsInfo = new AppSettingsInfo
             {
                 gameId = Resources.GameId,
                 runningType = LauncherApplication.GetInstance().GetRunningType(),
                 launcherLang = LauncherApplication.GetInstance().GetLangIndex(),
                 appVersion = Source.Utils.LauncherUtils.GetExeVersion(),
-                isAutoStart = LauncherUtils.IsAutoStartEnabled(_appDisplayName),
-                isMinimizednByCloseBtn = clickClose_Up_Type == 2,
+                isAutoStart = LauncherUtils.IsAutoStartEnabled(appDisplayName),
+                isMinimizednByCloseBtn = Launcher.Config.AppSettings.Instance.Close_tpye == 2,
                 notifyable = Launcher.Config.AppSettings.Instance.NotificationsEnabled,
                 downloadSpeed = Launcher.Config.AppSettings.Instance.DownloadSpeed,
                 downloadSpeedLimit = Launcher.Config.AppSettings.Instance.DownloadSpeedLimit,

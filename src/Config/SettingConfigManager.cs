@@ -144,13 +144,13 @@ namespace Rennevex.Launcher.Config
                         }
                         if (currentGroup == ConfigKey.Config_Group.Launcher)
                         {
-                            string[] tArray = thisLine.Split("=");
-                            if (tArray.Length == 2)
+                            string[] keyValue = thisLine.Split("=");
+                            if (keyValue.Length == 2)
                             {
                                 // Keys and values are not trimmed here, so "a = b" stores the key
                                 // "a " with a trailing space; lookups in GetValueFromConfig need
                                 // the exact key, while the apply loop trims.
-                                launcherConfig[tArray[0]] = tArray[1];
+                                launcherConfig[keyValue[0]] = keyValue[1];
                             }
                         }
                         // The "[Game]" header is checked after the Launcher block, so the header
@@ -161,10 +161,10 @@ namespace Rennevex.Launcher.Config
                         }
                         if (currentGroup == ConfigKey.Config_Group.Game)
                         {
-                            string[] tArray = thisLine.Split("=");
-                            if (tArray.Length == 2)
+                            string[] keyValue = thisLine.Split("=");
+                            if (keyValue.Length == 2)
                             {
-                                gameConfig[tArray[0]] = tArray[1];
+                                gameConfig[keyValue[0]] = keyValue[1];
                             }
                         }
 

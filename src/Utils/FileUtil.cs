@@ -80,17 +80,17 @@ namespace Rennevex.Launcher.Utils
                             File.Delete(f);
                             RennevexLogger.InfoLog("RemoveFilesBySuffix delete file : " + f);
                         }
-                        catch (Exception bex)
+                        catch (Exception ex)
                         {
-                            RennevexLogger.ErrorLog("RemoveFilesBySuffix delete file error : " + bex.Message);
+                            RennevexLogger.ErrorLog("RemoveFilesBySuffix delete file error : " + ex.Message);
                         }
                     }
                 }
                 return true;
             }
-            catch (Exception aex)
+            catch (Exception ex)
             {
-                RennevexLogger.ErrorLog("RemoveFilesBySuffix error : " + aex.Message);
+                RennevexLogger.ErrorLog("RemoveFilesBySuffix error : " + ex.Message);
                 return false;
             }
         }
@@ -100,8 +100,7 @@ namespace Rennevex.Launcher.Utils
         {
             // Path.Combine drops the earlier parts when AppDataDir is a rooted path, so an
             // absolute AppDataDir replaces the startup folder.
-            var dir = Path.Combine(Application.StartupPath, AppSettings.Instance.AppDataDir, dirName);
-            return dir;
+            return Path.Combine(Application.StartupPath, AppSettings.Instance.AppDataDir, dirName);
         }
 
         /// <summary>
@@ -119,9 +118,7 @@ namespace Rennevex.Launcher.Utils
                 {
                     return -2;
                 }
-                var totalSize = driveInfo.TotalSize;
-                var availableFreeSpace = driveInfo.AvailableFreeSpace;
-                return availableFreeSpace;
+                return driveInfo.AvailableFreeSpace;
 
             }
             catch (Exception ex)
@@ -143,14 +140,13 @@ namespace Rennevex.Launcher.Utils
         {
             try
             {
-                var ueLogFile = Path.Combine(dir, "reverse1999_version.ini");
-                if (!File.Exists(ueLogFile))
+                var versionFile = Path.Combine(dir, "reverse1999_version.ini");
+                if (!File.Exists(versionFile))
                 {
                     RennevexLogger.WarningLog("ReadGameVerionInGameExeDir version.txt not exist in dir: " + dir);
                     return "";
                 }
-                var content = File.ReadAllText(ueLogFile);
-                return content.Trim();
+                return File.ReadAllText(versionFile).Trim();
 
             }
             catch (Exception ex)
@@ -180,9 +176,7 @@ namespace Rennevex.Launcher.Utils
                     return "驱动器未就绪";
                 }
 
-                var totalSize = driveInfo.TotalSize;
-                var availableFreeSpace = driveInfo.AvailableFreeSpace;
-                return LauncherUtils.ConvertBytesToReadable(availableFreeSpace);
+                return LauncherUtils.ConvertBytesToReadable(driveInfo.AvailableFreeSpace);
             }
             catch (Exception ex)
             {
@@ -210,14 +204,14 @@ namespace Rennevex.Launcher.Utils
             {
                 throw new DirectoryNotFoundException($"Directory not found: {path}");
             }
-            var nums = await Task.Run(() => new
+            var entries = await Task.Run(() => new
             {
                 Files = Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories).ToList(),
                 Directories = Directory.EnumerateDirectories(path, "*", SearchOption.AllDirectories).Reverse().ToList()
             });
 
-            List<string> allFiles = nums.Files;
-            List<string> allDirs = nums.Directories;
+            List<string> allFiles = entries.Files;
+            List<string> allDirs = entries.Directories;
             // The extra 1 is the root folder itself. With 250 files and 10 subfolders the total is
             // 261, and after the first batch of 100 the progress is 100*100/261 = 38.31.
             int totalItems = allFiles.Count + allDirs.Count + 1;

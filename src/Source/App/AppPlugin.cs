@@ -81,8 +81,8 @@ namespace Rennevex.Launcher.Source.App
         /// </summary>
         public void CheckUpdateInServerFromSetting()
         {
-            var car = new AppVersionRequestInfo(LauncherUtils.GetExeVersion());
-            var json = JsonConvert.SerializeObject(car);
+            var versionRequestInfo = new AppVersionRequestInfo(LauncherUtils.GetExeVersion());
+            var json = JsonConvert.SerializeObject(versionRequestInfo);
             var httpManager = new HttpManager();
             var url = UrlManager.GetInstance().GetGamesdk_host("/pc/launcher/version");
             Dictionary<string, string> header = new Dictionary<string, string>();
@@ -125,8 +125,8 @@ namespace Rennevex.Launcher.Source.App
 
         private void CheckUpdateInServerWithRetry(int retryCount)
         {
-            var car = new AppVersionRequestInfo(LauncherUtils.GetExeVersion());
-            var json = JsonConvert.SerializeObject(car);
+            var versionRequestInfo = new AppVersionRequestInfo(LauncherUtils.GetExeVersion());
+            var json = JsonConvert.SerializeObject(versionRequestInfo);
             var httpManager = new HttpManager();
             var url = UrlManager.GetInstance().GetGamesdk_host("/pc/launcher/version");
             Dictionary<string, string> header = new Dictionary<string, string>();
@@ -319,11 +319,11 @@ namespace Rennevex.Launcher.Source.App
             var videoPath = LauncherUtils.GetVideoFilePathByUrl(posterVideoInfo.versionVideoUrl);
 
             var fileName = LauncherUtils.GetFileNameFromUrl(posterVideoInfo.versionVideoUrl);
-            var temp = fileName.Split('_');
+            var nameParts = fileName.Split('_');
             // The expected MD5 is taken from the URL's file name: the text after the last '_' and
             // before the first '.'. For example, "bg_3f2a.mp4" gives "3f2a". A name without '_'
             // uses the whole stem.
-            var serverVideomd5 = temp[temp.Length - 1].Split('.')[0];
+            var serverVideomd5 = nameParts[nameParts.Length - 1].Split('.')[0];
 
             var defaultVideoPath = GetDefaultVideoPath();
             // If the bundled default video has the same hash as the server video, nothing is
@@ -396,11 +396,11 @@ namespace Rennevex.Launcher.Source.App
         {
             try
             {
-                var tempfileName = System.IO.Path.GetFileName(savePath);
-                var temp = tempfileName.Split('_');
+                var tempFileName = System.IO.Path.GetFileName(savePath);
+                var nameParts = tempFileName.Split('_');
                 // The hash is parsed from the temp file name, so the temp path must keep the same
                 // "_<md5>." pattern as the URL.
-                var serverVideomd5 = temp[temp.Length - 1].Split('.')[0];
+                var serverVideomd5 = nameParts[nameParts.Length - 1].Split('.')[0];
                 RennevexLogger.InfoLog("DownloadVideo md5 : " + serverVideomd5);
                 var currentMd5 = Launcher.Utils.FileUtil.GetFileMD5(savePath);
                 if (serverVideomd5.Equals(currentMd5))

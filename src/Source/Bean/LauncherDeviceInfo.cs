@@ -11,10 +11,9 @@ namespace Rennevex.Launcher.Source.Bean
     {
         public LauncherDeviceInfo()
         {
-            // The device id is derived from the project group name in the manifest, not the game
-            // code key, despite the variable name.
-            String gameCode = SettingConfigManager.GetInstance().GetManifest()["projectgroupname"];
-            distinctId = DeviceIdHelper.getDeviceId(gameCode);
+            // The device id is derived from the project group name in the manifest.
+            String projectGroupName = SettingConfigManager.GetInstance().GetManifest()["projectgroupname"];
+            distinctId = DeviceIdHelper.getDeviceId(projectGroupName);
             // All three ids carry the same value.
             anonymousId = distinctId;
             deviceId = distinctId;

@@ -237,7 +237,7 @@ internal class CurlMultiDownloader
 
             // Runs on the worker thread inside curl_multi_perform. The task comes from the
             // GCHandle passed as WRITEDATA, not from the closure.
-            WriteCallback WriteFunction = (ptr, size, nmemb, userData) =>
+            WriteCallback writeFunction = (ptr, size, nmemb, userData) =>
             {
                 if (userData == IntPtr.Zero) return 0;
 
@@ -323,7 +323,7 @@ internal class CurlMultiDownloader
             task.Handle = handle;
             var clientData = GCHandle.ToIntPtr(handle);
 
-            curl_easy_setopt(task.EasyHandle, CURLoption.CURLOPT_WRITEFUNCTION, WriteFunction);
+            curl_easy_setopt(task.EasyHandle, CURLoption.CURLOPT_WRITEFUNCTION, writeFunction);
             curl_easy_setopt(task.EasyHandle, CURLoption.CURLOPT_WRITEDATA, clientData);
             // 0 enables the progress function. With 1, libcurl never calls it.
             curl_easy_setopt(task.EasyHandle, CURLoption.CURLOPT_NOPROGRESS, 0);

@@ -76,12 +76,12 @@ namespace Rennevex.Launcher.Source.Download
 
             foreach (string url in gameVersionInfo.currentPackageInfo.packageUrls)
             {
-                FileInfo TargetDownloadFileInfo = new FileInfo(Path.Combine(zipDownloadsDir, GameCommon.GetGameDownloadRealFilePath(url)));
+                FileInfo targetDownloadFileInfo = new FileInfo(Path.Combine(zipDownloadsDir, GameCommon.GetGameDownloadRealFilePath(url)));
 
                 // A finished part counts fully toward progress and is not downloaded again.
-                if (TargetDownloadFileInfo.Exists && TargetDownloadFileInfo.Length > 0)
+                if (targetDownloadFileInfo.Exists && targetDownloadFileInfo.Length > 0)
                 {
-                    bytesZip += TargetDownloadFileInfo.Length;
+                    bytesZip += targetDownloadFileInfo.Length;
                     RennevexLogger.DebugLog("文件已经存在，跳过下载 " + url);
                     continue;
                 }
@@ -122,10 +122,10 @@ namespace Rennevex.Launcher.Source.Download
             
             foreach (string url in needToDownloadUrls)
             {
-                CancellationTokenSource _downloadCts = new CancellationTokenSource();
+                CancellationTokenSource downloadCts = new CancellationTokenSource();
                 FileDownloader fileDownloader = new FileDownloader(url, 0);
                 downloadMap.Add(fileDownloader.DownloadTaskId, fileDownloader);
-                downloadCancleTokenMap.Add(fileDownloader.DownloadTaskId, _downloadCts);
+                downloadCancleTokenMap.Add(fileDownloader.DownloadTaskId, downloadCts);
 
                 Task downloadTask = Task.Run(async () =>
                 {
@@ -142,7 +142,7 @@ namespace Rennevex.Launcher.Source.Download
                         (id, p, downloadedBytes) => InvokeOnUiThread(() => DownloadProgressChanged(id, p, downloadedBytes)),
                         (id, path) => InvokeOnUiThread(() => DownloadCompleteCallback(id, path)),
                         (id, ex) => InvokeOnUiThread(() => DownloadFailedCallback(id, ex)),
-                       _downloadCts.Token
+                       downloadCts.Token
                         );
                     }
                     finally

@@ -79,8 +79,8 @@ namespace Rennevex.Launcher.Source.Game
         /// <param name="isComeFromSetting"></param>
         private void CheckGameVersionWithRetry(int retryCount, bool isComeFromSetting = false)
         {
-            var rInfo = new GameVersionRequestInfo(GameCommon.GetGameVersionInSettingFile());
-            string jsonString = JsonConvert.SerializeObject(rInfo);
+            var requestInfo = new GameVersionRequestInfo(GameCommon.GetGameVersionInSettingFile());
+            string jsonString = JsonConvert.SerializeObject(requestInfo);
 
             HttpManager httpManager = new HttpManager();
             Dictionary<string, string> headParams = new Dictionary<string, string>();
@@ -373,19 +373,19 @@ namespace Rennevex.Launcher.Source.Game
         /// <param name="gameVerison"></param>
         private void RequestGameDownloadFileResource(string gameVerison, string targetVersion)
         {
-            GameVersionRequestInfo rInfo = new GameVersionRequestInfo(gameVerison);
+            GameVersionRequestInfo requestInfo = new GameVersionRequestInfo(gameVerison);
             // A null or empty target falls back to the latest version that has already been
             // received.
             if (targetVersion == null || targetVersion.Equals(""))
             {
-                rInfo.targetVersion = gameVersionInfo.latestVersion;
+                requestInfo.targetVersion = gameVersionInfo.latestVersion;
             }
             else
             {
-                rInfo.targetVersion = targetVersion;
+                requestInfo.targetVersion = targetVersion;
             }
 
-            string jsonString = JsonConvert.SerializeObject(rInfo);
+            string jsonString = JsonConvert.SerializeObject(requestInfo);
 
             HttpManager httpManager = new HttpManager();
             Dictionary<string, string> headParams = new Dictionary<string, string>();
@@ -518,15 +518,15 @@ namespace Rennevex.Launcher.Source.Game
             if (AppSettings.Instance.GameDownloadType == 0)
             {
                 HashSet<string> decompressionHistory = MultiExtractZipWith7zShellByDownloader.GetInstance().LoadExtractedFilesRecord();
-                foreach (string multithreadUrl in gameVersionInfo.currentPackageInfo.packageUrls)
+                foreach (string packageUrl in gameVersionInfo.currentPackageInfo.packageUrls)
                 {
-                    if (decompressionHistory != null && decompressionHistory.Contains(GameCommon.GetGameDownloadRealFilePath(multithreadUrl)))
+                    if (decompressionHistory != null && decompressionHistory.Contains(GameCommon.GetGameDownloadRealFilePath(packageUrl)))
                     {
-                        downloadingInfo.bytesReceived += GameCommon.GetGameZipSizeFromUrl(multithreadUrl);
+                        downloadingInfo.bytesReceived += GameCommon.GetGameZipSizeFromUrl(packageUrl);
                     }
                     else
                     {
-                        downloadingInfo.bytesReceived += GameCommon.ComputerDownloadZipFileSize(multithreadUrl);
+                        downloadingInfo.bytesReceived += GameCommon.ComputerDownloadZipFileSize(packageUrl);
                     }
 
                 }

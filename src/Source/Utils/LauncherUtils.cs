@@ -115,7 +115,7 @@ namespace Rennevex.Launcher.Source.Utils
 
 
 
-        public static bool SetAutoStart(string _appDisplayName)
+        public static bool SetAutoStart(string appDisplayName)
         {
             try
             {
@@ -140,7 +140,7 @@ namespace Rennevex.Launcher.Source.Utils
 
                 // The value is the bare exe path without quotes; IsAutoStartEnabled compares
                 // against the same form.
-                key.SetValue(_appDisplayName, exePath);
+                key.SetValue(appDisplayName, exePath);
                 RennevexLogger.InfoLog("自启动已开启");
                 return true;
             }
@@ -153,7 +153,7 @@ namespace Rennevex.Launcher.Source.Utils
         /// <summary>
         /// 取消自启动
         /// </summary>
-        public static bool UnsetAutoStart(string _appDisplayName)
+        public static bool UnsetAutoStart(string appDisplayName)
         {
             try
             {
@@ -164,9 +164,9 @@ namespace Rennevex.Launcher.Source.Utils
                     return false;
 
                 // Returns false when no entry exists, the same as on failure.
-                if (key.GetValue(_appDisplayName) != null)
+                if (key.GetValue(appDisplayName) != null)
                 {
-                    key.DeleteValue(_appDisplayName);
+                    key.DeleteValue(appDisplayName);
                     RennevexLogger.InfoLog("自启动已关闭");
                     return true;
                 }
@@ -180,7 +180,7 @@ namespace Rennevex.Launcher.Source.Utils
         /// <summary>
         /// 检查自启动是否启用
         /// </summary>
-        public static bool IsAutoStartEnabled(string _appDisplayName)
+        public static bool IsAutoStartEnabled(string appDisplayName)
         {
             const string regPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
             using var key = Registry.CurrentUser.OpenSubKey(regPath);
@@ -188,7 +188,7 @@ namespace Rennevex.Launcher.Source.Utils
                 return false;
 
             var expectedPath = Application.ExecutablePath;
-            var actualPath = key.GetValue(_appDisplayName) as string;
+            var actualPath = key.GetValue(appDisplayName) as string;
 
             // Case-insensitive match; an entry pointing to a different copy of the exe counts as
             // disabled.

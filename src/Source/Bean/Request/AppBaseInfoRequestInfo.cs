@@ -12,13 +12,12 @@ namespace Rennevex.Launcher.Source.Bean.Request
         public AppBaseInfoRequestInfo()
         {
             gameId = Resources.GameId;
-            int temEnvType = LauncherApplication.GetInstance().GetRunningType();
+            envType = LauncherApplication.GetInstance().GetRunningType();
             // DEV_SC is sent to the server as the release environment.
-            if (temEnvType == (int)RunningType.DEV_SC)
+            if (envType == (int)RunningType.DEV_SC)
             {
-                temEnvType = (int)RunningType.RELEASE;
+                envType = (int)RunningType.RELEASE;
             }
-            envType = temEnvType;
         }
     }
 }

@@ -25,12 +25,11 @@ namespace Rennevex.Launcher.Source.Bean.Request
             osType = (int)OSType.WINDOWS;
             // Same DEV_SC to release mapping as the base info request, and it runs before the sign
             // is built, so the sign covers the mapped value.
-            int temEnvType = LauncherApplication.GetInstance().GetRunningType();
-            if (temEnvType == (int)RunningType.DEV_SC)
+            envType = LauncherApplication.GetInstance().GetRunningType();
+            if (envType == (int)RunningType.DEV_SC)
             {
-                temEnvType = (int)RunningType.RELEASE;
+                envType = (int)RunningType.RELEASE;
             }
-            envType = temEnvType;
             currentVersion = currentGameVersion;
             // Convert.ToInt16 throws if the manifest channel id is outside -32768 to 32767 or not
             // a number.
@@ -39,8 +38,7 @@ namespace Rennevex.Launcher.Source.Bean.Request
             // The sign is the MD5 of these fields joined by underscores in this order,
             // lower-cased; changing a field, its format or the order changes the sign.
             // targetVersion is not part of it.
-            String temSign = StringUtils.GetStringMd5($"{this.gameId}_{osType}_{envType}_{channelId}_{subChannelId}_{currentGameVersion}");
-            sign = temSign.ToLower();
+            sign = StringUtils.GetStringMd5($"{this.gameId}_{osType}_{envType}_{channelId}_{subChannelId}_{currentGameVersion}").ToLower();
         }
     }
 }

@@ -136,8 +136,8 @@ namespace Rennevex.Launcher.Source.Download.Files
                 // The expected MD5 is taken from the saved file name: the part after the last '_'
                 // and before the first '.'. For example, "pkg_1a2b3c.json" gives "1a2b3c", which
                 // must equal the MD5 computed from the file's contents.
-                var tempStr = Path.GetFileName(savePath).Split('_');
-                var jsonMD5 = tempStr[tempStr.Length - 1].Split('.')[0];
+                var nameParts = Path.GetFileName(savePath).Split('_');
+                var jsonMD5 = nameParts[nameParts.Length - 1].Split('.')[0];
                 RennevexLogger.InfoLog($"jsonFile md5 : {jsonMD5}");
                 var realMD5 = FileUtil.GetFileMD5(savePath);
                 if (!jsonMD5.Equals(realMD5))
@@ -367,14 +367,14 @@ namespace Rennevex.Launcher.Source.Download.Files
             var fileDownloader = new FileDownloader(downloadUrl, downloadSpeedLimit);
 
             //先判断是否已经下载过  已经下载过且正确就不需要开始下载
-            if (!TryGetInstallPath(fileInfo.dest, out var finalyPath))
+            if (!TryGetInstallPath(fileInfo.dest, out var finalPath))
             {
                 InvokeOnUiThread(() => DownloadFailedCallback(fileDownloader.DownloadTaskId, fileInfo, new IOException("Invalid file destination: " + fileInfo.dest)));
                 return;
             }
-            if (File.Exists(finalyPath))
+            if (File.Exists(finalPath))
             {
-                if (FileUtil.GetFileMD5(finalyPath).Equals(fileInfo.md5))
+                if (FileUtil.GetFileMD5(finalPath).Equals(fileInfo.md5))
                 {
                     InvokeOnUiThread(() => DownloadProgressChanged(fileDownloader.DownloadTaskId, fileInfo, 100, fileInfo.size));
                     InvokeOnUiThread(() => DownloadCompleteCallback(fileDownloader.DownloadTaskId, fileInfo, "", 200, "", true));
@@ -384,7 +384,7 @@ namespace Rennevex.Launcher.Source.Download.Files
                 {
                     // A file on disk with a different MD5 is removed before it is downloaded
                     // again.
-                    File.Delete(finalyPath);
+                    File.Delete(finalPath);
                     RennevexLogger.DebugLog("文件MD5校验失败，删除已存在的文件，重新下载：" + fileInfo.dest);
                 }
             }
@@ -392,7 +392,7 @@ namespace Rennevex.Launcher.Source.Download.Files
 
             // Data is written to a .tmp file next to the target. It only takes the real name after
             // a successful download, so a partial file never has the final name.
-            var tempPath = finalyPath + ".tmp";
+            var tempPath = finalPath + ".tmp";
             await fileDownloader.DownloadFileAsync(tempPath, null,
                 (id) => { InvokeOnUiThread(() => DownloadStopCallback(id)); },
                 null,
@@ -593,8 +593,8 @@ namespace Rennevex.Launcher.Source.Download.Files
                 {
                     // Percent is bytesReceived over the package's real size, rounded to two
                     // decimals. For example, 250 of 1000 bytes gives 25.00.
-                    var progressf = Math.Round(bytesReceived * 100.0 / bytesTotal, 2);
-                    progressPerSecondCallback.Invoke(bytesReceived, progressf, speed, bytesTotal);
+                    var percent = Math.Round(bytesReceived * 100.0 / bytesTotal, 2);
+                    progressPerSecondCallback.Invoke(bytesReceived, percent, speed, bytesTotal);
                 }
                 _lastSpeedCheckTime = now;
                 _lastDownloadedBytes = bytesReceived;

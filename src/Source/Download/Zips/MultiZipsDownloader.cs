@@ -187,14 +187,14 @@ namespace Rennevex.Launcher.Source.Download.Zips
                 // because DownloadStartCallback sets Is_ByteWriteToFile.
                 DownloadStartCallback(LauncherUtils.GetFileNameFromUrl(downloadUrl));
             });
-            long extraBytesEachTask = 0;
+            long downloadSpeedLimit = 0;
             if (AppSettings.Instance.DownloadSpeedLimit)
             {
                 // Splits the speed limit, given in KB/s, across tasks. For example, 512 KB/s with
                 // maxConcurrency 6 gives 512*1024/4 = 131072 bytes per task.
-                extraBytesEachTask = (AppSettings.Instance.DownloadSpeed * 1024) / Math.Max(1, maxConcurrency - 2);
+                downloadSpeedLimit = (AppSettings.Instance.DownloadSpeed * 1024) / Math.Max(1, maxConcurrency - 2);
             }
-            FileDownloader fileDownloader = new FileDownloader(downloadUrl, extraBytesEachTask);
+            FileDownloader fileDownloader = new FileDownloader(downloadUrl, downloadSpeedLimit);
             string saveFilePath = GameCommon.GetGameDownloadTempFilePath(downloadUrl);
 
             // The download writes to the temp path. The complete callback later moves it to the
@@ -382,8 +382,8 @@ namespace Rennevex.Launcher.Source.Download.Zips
                 // keeps the percentage division off zero.
                 if (progressPerSecondCallback != null && timeSinceLastCheck.TotalSeconds > 0 && bytesTotal > 0)
                 {
-                    double nNowPercentage = Math.Round(bytesReceived * 100.0 / bytesTotal, 2);
-                    progressPerSecondCallback.Invoke(bytesReceived, nNowPercentage, speed, bytesTotal);
+                    double percent = Math.Round(bytesReceived * 100.0 / bytesTotal, 2);
+                    progressPerSecondCallback.Invoke(bytesReceived, percent, speed, bytesTotal);
                 }
                 // 更新最后检查时间和字节数
                 _lastSpeedCheckTime = currentTime;

@@ -52,19 +52,19 @@ namespace Rennevex.Launcher.Source.Download.Zips
 
             //=========================================如果缓存文件丢失，说明杀过进程，正在解压的那个压缩包，可以重新解压
             //=========================================没有解压的那个不知道，重新解压压缩包覆盖，但是未解压的那3个创 建时间；需要再覆盖做比较
-            var needToAdd = MultiExtractZipWith7zShellByDownloader.GetInstance().LoadExtractedFilesRecord();
+            var extractedFiles = MultiExtractZipWith7zShellByDownloader.GetInstance().LoadExtractedFilesRecord();
             // Partial downloads go in the first list and new ones in the second, so resumed files
             // are queued first.
-            List<string> downloadListTemp1 = new List<string>();
-            List<string> downloadListTemp2 = new List<string>();
+            List<string> partialDownloadUrls = new List<string>();
+            List<string> newDownloadUrls = new List<string>();
             foreach (string item in gameVersionInfo.currentPackageInfo.packageUrls)
             {
                 //==========已经在缓存列表中，直接加载完成
-                if (needToAdd != null)
+                if (extractedFiles != null)
                 {
                     // Archives already recorded as extracted are counted by their expected size
                     // and are neither downloaded nor queued for extraction again.
-                    if (needToAdd.Contains(GameCommon.GetGameDownloadRealFilePath(item)))
+                    if (extractedFiles.Contains(GameCommon.GetGameDownloadRealFilePath(item)))
                     {
                         bytesZip += GameCommon.GetGameZipSizeFromUrl(item);
                         continue;
@@ -89,19 +89,19 @@ namespace Rennevex.Launcher.Source.Download.Zips
                     if (tempFile.Exists && tempFile.Length > 0)
                     {
                         bytesZip += tempFile.Length;
-                        downloadListTemp1.Add(item);
+                        partialDownloadUrls.Add(item);
                         continue;
                     }
                     else
                     {
-                        downloadListTemp2.Add(item);
+                        newDownloadUrls.Add(item);
                     }
                 }
             }
             // Adds partial downloads before new ones so the queue resumes existing temp files
             // first.
-            needToDownloadUrls!.AddRange(downloadListTemp1);
-            needToDownloadUrls!.AddRange(downloadListTemp2);
+            needToDownloadUrls!.AddRange(partialDownloadUrls);
+            needToDownloadUrls!.AddRange(newDownloadUrls);
             // Everything is either extracted or on disk, so the run finishes without starting a
             // queue.
             if (needToDownloadUrls.Count == 0)
@@ -202,12 +202,12 @@ namespace Rennevex.Launcher.Source.Download.Zips
                 DownloadStartCallback(LauncherUtils.GetFileNameFromUrl(downloadUrl));
             });
 
-            long extraBytesEachTask = 0;
+            long downloadSpeedLimit = 0;
             if (AppSettings.Instance.DownloadSpeedLimit)
             {
-                extraBytesEachTask = (AppSettings.Instance.DownloadSpeed * 1024) / Math.Max(1, maxConcurrency - 2);
+                downloadSpeedLimit = (AppSettings.Instance.DownloadSpeed * 1024) / Math.Max(1, maxConcurrency - 2);
             }
-            FileDownloader fileDownloader = new FileDownloader(downloadUrl, extraBytesEachTask);
+            FileDownloader fileDownloader = new FileDownloader(downloadUrl, downloadSpeedLimit);
             string saveFilePath = GameCommon.GetGameDownloadTempFilePath(downloadUrl);
             await fileDownloader.DownloadFileAsync(saveFilePath,
                  null,
@@ -380,8 +380,8 @@ namespace Rennevex.Launcher.Source.Download.Zips
                 // divisions off zero.
                 if (progressPerSecondCallback != null && timeSinceLastCheck.TotalSeconds > 0 && bytesTotal > 0)
                 {
-                    double nNowPercentage = Math.Round(bytesReceived * 100.0 / bytesTotal, 2);
-                    progressPerSecondCallback.Invoke(bytesReceived, nNowPercentage, speed, bytesTotal);
+                    double percent = Math.Round(bytesReceived * 100.0 / bytesTotal, 2);
+                    progressPerSecondCallback.Invoke(bytesReceived, percent, speed, bytesTotal);
                 }
                 // 更新最后检查时间和字节数
                 _lastSpeedCheckTime = currentTime;
