@@ -155,8 +155,8 @@ namespace Rennevex.Launcher
             AppPlugin.GetInstance().SetVideoUpdateDelegate(PostBgVideo);
 
             GamePlugin game = GamePlugin.GetInstance();
-            game.needToDownloadHandler += (s, info) => PostGameStatus(0);
-            game.downloadingHandler += (s, info) => PostGameStatus(1, info);
+            game.needToDownloadHandler += (s, info) => PostGameStatus(GameInstallStatus.NotInstalled);
+            game.downloadingHandler += (s, info) => PostGameStatus((int)GameStatus.GAMING_DOWNLOADING, info);
             game.installedHandler += (s, e) => PostGameStatus(GameInstallStatus.Installed);
             game.needToUnzipHandler += (s, e) =>
             {

@@ -23,7 +23,7 @@ namespace Rennevex.Launcher.App
 
         private LauncherDeviceInfo deviceInfo;
         private LauncherAppPackageInfo appPackageInfo;
-        private int runningType = 3;
+        private int runningType = (int)RunningType.RELEASE;
         private int langIndex = 1;
         private bool isDebugMode;
 
@@ -83,7 +83,7 @@ namespace Rennevex.Launcher.App
             ThinkingPCSDKManager tm = ThinkingPCSDKManager.getInstance();
             // Running type 2 selects the test analytics project and host; every other value uses
             // production.
-            if (runningType == 2)
+            if (runningType == (int)RunningType.TEST)
             {
                 // Each manifest lookup throws KeyNotFoundException if the key is missing, or
                 // NullReferenceException if no manifest was loaded for this GameId.

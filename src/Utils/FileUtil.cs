@@ -140,7 +140,7 @@ namespace Rennevex.Launcher.Utils
         {
             try
             {
-                var versionFile = Path.Combine(dir, "reverse1999_version.ini");
+                var versionFile = Path.Combine(dir, GameVersionFileName);
                 if (!File.Exists(versionFile))
                 {
                     RennevexLogger.WarningLog("ReadGameVerionInGameExeDir version.txt not exist in dir: " + dir);

@@ -49,12 +49,12 @@ namespace Rennevex.Launcher.Source.Config
                     gamesdk_host = Rennevex.Launcher.Config.SettingConfigManager.GetInstance().GetManifest()["Dev_host"];
                     hotupdate_host = Rennevex.Launcher.Config.SettingConfigManager.GetInstance().GetManifest()["Dev_hotupdate_host"];
                     break;
-                case 2:
+                case (int)Launcher.Source.Utils.RunningType.TEST:
                     actvity_host = Rennevex.Launcher.Config.SettingConfigManager.GetInstance().GetManifest()["Test_activity_host"];
                     gamesdk_host = Rennevex.Launcher.Config.SettingConfigManager.GetInstance().GetManifest()["Test_host"];
                     hotupdate_host = Rennevex.Launcher.Config.SettingConfigManager.GetInstance().GetManifest()["Test_hotupdate_host"];
                     break;
-                case 3:
+                case (int)Launcher.Source.Utils.RunningType.RELEASE:
                     actvity_host = Rennevex.Launcher.Config.SettingConfigManager.GetInstance().GetManifest()["Release_activity_host"];
                     gamesdk_host = Rennevex.Launcher.Config.SettingConfigManager.GetInstance().GetManifest()["Release_host"];
                     hotupdate_host = Rennevex.Launcher.Config.SettingConfigManager.GetInstance().GetManifest()["Release_hotupdate_host"];

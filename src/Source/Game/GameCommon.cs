@@ -426,9 +426,9 @@ namespace Rennevex.Launcher.Source.Game
         public static void ClearDownloadGameSettingCache()
         {
             AppSettings.Instance.GameExeVersion = "";
-            AppSettings.Instance.GameInstallStatus = 0;
+            AppSettings.Instance.GameInstallStatus = GameInstallStatus.NotInstalled;
             AppSettings.Instance.GameZipsTotalSize = 0;
-            AppSettings.Instance.GameUpdateType = 1;
+            AppSettings.Instance.GameUpdateType = (int)GameUpdateType.FullPackage;
             AppSettings.Instance.GameDownloadType = 0;
 
             AppSettings.Instance.Save();

@@ -240,7 +240,7 @@ namespace Rennevex.Launcher.Source.Game
             {
                 // Files that are already unpacked and carry the latest version marker are promoted
                 // to installed, and no download is requested.
-                if (IsVersionEqual(GameCommon.GetGameExeInstalledDir() + "/reverse1999_version.ini", gameVersionInfo.latestVersion))
+                if (IsVersionEqual(GameCommon.GetGameExeInstalledDir() + "/" + FileUtil.GameVersionFileName, gameVersionInfo.latestVersion))
                 {
                     GameCommon.UpdateGameStatusInCache(GameInstallStatus.Installed);
                     notifyInstalled();
@@ -292,7 +292,7 @@ namespace Rennevex.Launcher.Source.Game
                     }
 
                     //2. 已经是最新版本了，需要安装 已经下载好的正式包
-                    if (updateType == 2)
+                    if (updateType == (int)GameUpdateType.DiffPackage)
                     {
                         RequestGameDownloadFileResource(installVersion, gameVersionInfo.latestVersion);
                     }
@@ -340,7 +340,7 @@ namespace Rennevex.Launcher.Source.Game
             {
                 isNeedToUpdate = false;
                 //恢复安装差分更新
-                if (updateType == 2)
+                if (updateType == (int)GameUpdateType.DiffPackage)
                 {
                     RennevexLogger.InfoLog("**Game** - Request DiffPackage gameVersion: " + installVersion
                         + ",targetVersion:" + cacheVersion, "");
@@ -361,8 +361,8 @@ namespace Rennevex.Launcher.Source.Game
         /// </summary>
         private void ClearGameDownloadDir()
         {
-            FileUtil.RemoveFilesBySuffix(FileUtil.GetAppDataDirPath("Downloads"), ".7z");
-            FileUtil.RemoveFilesBySuffix(FileUtil.GetAppDataDirPath("Downloads"), ".7z.tmp");
+            FileUtil.RemoveFilesBySuffix(FileUtil.GetAppDataDirPath(AppDir.Dir_Download), ".7z");
+            FileUtil.RemoveFilesBySuffix(FileUtil.GetAppDataDirPath(AppDir.Dir_Download), ".7z.tmp");
 
         }
 
@@ -442,17 +442,16 @@ namespace Rennevex.Launcher.Source.Game
             }
             else
             {
-                // Status values 1, 3, 6 and 7 are written as literals. 1 reports download
-                // progress, while 3, 6 and 7 ask for unpacking.
+                // 1 reports download progress, while 3, 6 and 7 ask for unpacking.
                 switch (AppSettings.Instance.GameInstallStatus)
                 {
                     case GameInstallStatus.NotInstalled:
                         notifyToDownload();
                         break;
-                    case 1:
+                    case (int)GameStatus.GAMING_DOWNLOADING:
                         notifyDownloading();
                         break;
-                    case 3:
+                    case (int)GameStatus.WaitingForUnzip:
                     case 6:
                     case 7:
                         notifyUnZip();

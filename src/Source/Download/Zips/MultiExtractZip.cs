@@ -262,7 +262,7 @@ namespace Rennevex.Launcher.Source.Download.Zips
                                 // total bytes gives 25.00.
                                 unZipedFileSize += (long)e.FileInfo.Size;
                                 // 计算总体进度（所有文件的解压进度）
-                                double totalProgress = Math.Round((double)unZipedFileSize / (double)filesTotalSize * 100, 2);
+                                double totalProgress = Math.Round((double)unZipedFileSize / filesTotalSize * 100, 2);
                                 
                                 // 通过UI线程调用进度回调
                                 App.LauncherApplication.GetInstance().InvokeOnUiThread(delegate ()
