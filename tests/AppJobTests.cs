@@ -11,7 +11,7 @@ using Rennevex.Launcher.Source.Ui;
 namespace Rennevex.Launcher.Tests
 {
     /// <summary>
-    /// Jobs 2, 4, 10 and 14: the launcher's update check, the background video, notices and links,
+    /// The launcher's update check, the background video, notices and links,
     /// through the page messages and the stub server's sample replies.
     /// </summary>
     [Collection("Launcher")]

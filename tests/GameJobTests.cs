@@ -9,7 +9,7 @@ using Rennevex.Launcher.Utils;
 namespace Rennevex.Launcher.Tests
 {
     /// <summary>
-    /// Jobs 3, 5-9: the game's state, download, install, pause and resume, update and start,
+    /// The game's state, download, install, pause and resume, update and start,
     /// through the page messages and the stub server's sample packages.
     /// </summary>
     [Collection("Launcher")]
@@ -97,7 +97,7 @@ namespace Rennevex.Launcher.Tests
             launcher.WaitFor("downloadPaused");
             Assert.Equal(1, AppSettings.Instance.GameInstallStatus);
 
-            // What the next start does: job 3 reports "downloading" with the progress on disk.
+            // What the next start does: the game check reports "downloading" with the progress on disk.
             GamePlugin.GetInstance().CheckGameVersion(false);
             JObject status = launcher.WaitForGameStatus(1);
             double percent = (double)status["actionData"]["downloadingInfo"]["percent"];

@@ -12,7 +12,7 @@ using Rennevex.Launcher.Utils;
 namespace Rennevex.Launcher.Tests
 {
     /// <summary>
-    /// Jobs 11-13: the settings, deleting the game and the update checks from the settings page,
+    /// The settings, deleting the game and the update checks from the settings page,
     /// through the page messages.
     /// </summary>
     [Collection("Launcher")]
