@@ -199,7 +199,7 @@ namespace Rennevex.Launcher.App
         public AppSettingsInfo GetAppSettingsInfo()
         {
             string appDisplayName = SettingConfigManager.GetInstance().GetManifest()["app_displayname"];
-            AppSettingsInfo appSettingsInfo = new AppSettingsInfo
+            return new AppSettingsInfo
             {
                 gameId = Resources.GameId,
                 runningType = LauncherApplication.GetInstance().GetRunningType(),
@@ -216,7 +216,6 @@ namespace Rennevex.Launcher.App
                 langFontFamily = LauncherApplication.GetInstance().GetFontStyle(),
                 bgVideoName =LauncherApplication.GetInstance().GetVideoForWeb(Launcher.Config.AppSettings.Instance.BgVideoName)
         };
-            return appSettingsInfo;
         }
         private void CreateNecessaryDir()
         {

@@ -540,8 +540,7 @@ namespace Rennevex.Launcher.Source.Game
                 downloadingInfo.currentSize = LauncherUtils.ConvertBytesToReadable(downloadingInfo.bytesReceived);
                 // For example, 512 MB received out of a 2048 MB package gives 25.00 percent.
                 // packageSize must not be zero; isEmpty rejects packages where it is.
-                double receivedPercentage = Math.Round(downloadingInfo.bytesReceived * 100d / gameVersionInfo.currentPackageInfo.packageSize, 2);
-                downloadingInfo.percent = receivedPercentage;
+                downloadingInfo.percent = Math.Round(downloadingInfo.bytesReceived * 100d / gameVersionInfo.currentPackageInfo.packageSize, 2);
                 computerHasDownloadedFilesSize(downloadingInfo);
             }
             else
@@ -561,8 +560,7 @@ namespace Rennevex.Launcher.Source.Game
                     // against packageRealSize.
                     downloadingInfo.bytesReceived = fileInfos.Sum(f => f.size);
                     downloadingInfo.currentSize = LauncherUtils.ConvertBytesToReadable(downloadingInfo.bytesReceived);
-                    double receivedPercentage = Math.Round(downloadingInfo.bytesReceived * 100d / gameVersionInfo.currentPackageInfo.packageRealSize, 2);
-                    downloadingInfo.percent = receivedPercentage;
+                    downloadingInfo.percent = Math.Round(downloadingInfo.bytesReceived * 100d / gameVersionInfo.currentPackageInfo.packageRealSize, 2);
 
                     // 确保回调在主线程上执行
                     LauncherApplication.GetInstance().InvokeOnUiThread(() => computerHasDownloadedFilesSize(downloadingInfo));
