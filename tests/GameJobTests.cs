@@ -4,6 +4,7 @@ using Rennevex.Launcher.Constants;
 using Rennevex.Launcher.Source.Download.Data;
 using Rennevex.Launcher.Source.Download.Zips;
 using Rennevex.Launcher.Source.Game;
+using Rennevex.Launcher.Source.Utils;
 using Rennevex.Launcher.Utils;
 
 namespace Rennevex.Launcher.Tests
@@ -109,6 +110,26 @@ namespace Rennevex.Launcher.Tests
             Assert.True((long)resumed["actionData"]["bytesReceived"] > 0);
             launcher.WaitForGameStatus(GameInstallStatus.Installed);
             AssertInstalled("1.0.0");
+        }
+
+        [Fact]
+        public void InstalledGame_WhoseFolderWasDeleted_IsOfferedAndDownloadedAgain()
+        {
+            DownloadAndInstall("zip", "1.0.0");
+            Directory.Delete(InstallDir, true);
+
+            CheckGameVersion(GameInstallStatus.NotInstalled);
+            // Offered once more, with the package the download needs.
+            launcher.WaitForGameStatus(GameInstallStatus.NotInstalled);
+            launcher.Send("downloadGame");
+            launcher.WaitForGameStatus(GameInstallStatus.Installed);
+            AssertInstalled("1.0.0");
+        }
+
+        [Fact]
+        public void RemainingTime_CountsWholeHoursPastADay()
+        {
+            Assert.Equal("25h0m", LauncherUtils.FormatTimeFromSeconds(90000));
         }
 
         [Fact]

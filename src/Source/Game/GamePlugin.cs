@@ -481,6 +481,13 @@ namespace Rennevex.Launcher.Source.Game
             {
                 needToDownloadHandler?.Invoke(this, gameVersionInfo);
                 GameCommon.UpdateGameStatusInCache(GameInstallStatus.NotInstalled);
+                // The download needs a package: without one yet, it is requested as for a game
+                // that was never installed.
+                if (gameVersionInfo.currentPackageInfo == null)
+                {
+                    isNeedToUpdate = false;
+                    RequestGameDownloadFileResource("", gameVersionInfo.latestVersion);
+                }
             }
             else
             {

@@ -276,10 +276,10 @@ namespace Rennevex.Launcher.Source.Utils
             try
             {
                 TimeSpan ts = TimeSpan.FromSeconds(timeRemain);
-                // Hours wrap at a day: 90000 seconds shows "1h0m", not 25h. Minutes and seconds
+                // Whole hours count past a day: 90000 seconds shows "25h0m". Minutes and seconds
                 // are not zero-padded, e.g. "5m7s".
-                return ts.Hours > 0
-                    ? $"{ts.Hours}h{ts.Minutes}m"
+                return (int)ts.TotalHours > 0
+                    ? $"{(int)ts.TotalHours}h{ts.Minutes}m"
                     : $"{ts.Minutes}m{ts.Seconds}s";
             }
             catch (Exception e)
