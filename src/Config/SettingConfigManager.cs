@@ -204,30 +204,30 @@ namespace Rennevex.Launcher.Config
                                 ))
                             {
                                 String value = launcherConfig[key];
-                                // Convert.ToInt16 throws on non-numeric text, which skips every
-                                // key after this one and the Save call.
-                                AppSettings.Instance.Language_index = Convert.ToInt16(value);
+                                // A value that is not a number is skipped, so the keys after it
+                                // are still applied.
+                                if (int.TryParse(value, out int number)) AppSettings.Instance.Language_index = number;
                             }
                             if (key.Trim().Equals(
                                 "downloadspeed"
                                 ))
                             {
                                 String value = launcherConfig[key];
-                                AppSettings.Instance.DownloadSpeed = Convert.ToInt16(value);
+                                if (int.TryParse(value, out int number)) AppSettings.Instance.DownloadSpeed = number;
                             }
                             if (key.Trim().Equals(
                                  "notification_enable"
                                 ))
                             {
                                 String value = launcherConfig[key];
-                                AppSettings.Instance.NotificationsEnabled = Convert.ToBoolean(value);
+                                if (bool.TryParse(value, out bool enabled)) AppSettings.Instance.NotificationsEnabled = enabled;
                             }
                             if (key.Trim().Equals(
                                 "close_tpye"
                                 ))
                             {
                                 String value = launcherConfig[key];
-                                AppSettings.Instance.Close_tpye = Convert.ToInt16(value);
+                                if (int.TryParse(value, out int number)) AppSettings.Instance.Close_tpye = number;
                             }
                             if (key.Trim().Equals(
                                 "game_install_path"
@@ -257,27 +257,27 @@ namespace Rennevex.Launcher.Config
                                 ))
                             {
                                 String value = gameConfig[key];
-                                AppSettings.Instance.GameInstallStatus = Convert.ToInt16(value);
+                                if (int.TryParse(value, out int number)) AppSettings.Instance.GameInstallStatus = number;
                             }
                             if (key.Trim().Equals(
                                 "updatetype"
                                 ))
                             {
                                 String value = gameConfig[key];
-                                AppSettings.Instance.GameUpdateType = Convert.ToInt16(value);
+                                if (int.TryParse(value, out int number)) AppSettings.Instance.GameUpdateType = number;
                             }
                             if (key.Trim().Equals(
                                 "totalsize"
                                 ))
                             {
                                 String value = gameConfig[key];
-                                AppSettings.Instance.GameZipsTotalSize = Convert.ToInt64(value);
+                                if (long.TryParse(value, out long number)) AppSettings.Instance.GameZipsTotalSize = number;
                             }
                         }
                     }
                     #endregion
 
-                    // Saving happens only if every conversion above succeeded.
+                    // Reached after every key: a value that cannot be converted is skipped above.
                     AppSettings.Instance.Save();
 
                     // Removes the listed files from the default install directory after the

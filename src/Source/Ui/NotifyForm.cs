@@ -148,6 +148,8 @@ namespace Rennevex.Launcher.Source.Ui
             {
                 Close();
             };
+            // A PictureBox does not dispose its image: the last one shown is released with it.
+            closeButton.Disposed += (s, e) => closeButton.Image?.Dispose();
             Controls.Add(closeButton);
 
             // Set the location to the bottom right corner
