@@ -42,7 +42,8 @@ internal class CurlMultiDownloader
 
     /// <summary>
     /// Option numbers are libcurl's type base plus an index: 10000 for pointer or string values,
-    /// 20000 for function pointers, and none for long values.
+    /// 20000 for function pointers, 30000 for 64-bit curl_off_t values, and none for long values.
+    /// A C long has 32 bits on Windows, so a resume offset goes as a curl_off_t.
     /// </summary>
     private enum CURLoption
     {
@@ -62,7 +63,8 @@ internal class CurlMultiDownloader
         CURLOPT_LOW_SPEED_TIME = 20,
         CURLOPT_USERAGENT = 10018,
         CURLOPT_RANGE = 10007,
-        CURLOPT_RESUME_FROM = 21
+        CURLOPT_RESUME_FROM_LARGE = 30000 + 116,
+        CURLOPT_FAILONERROR = 45
     }
 
     private enum CURLINFO
@@ -227,7 +229,7 @@ internal class CurlMultiDownloader
             // already holds exactly ResumeOffset bytes.
             if (task.ResumeOffset > 0)
             {
-                curl_easy_setopt(task.EasyHandle, CURLoption.CURLOPT_RESUME_FROM, task.ResumeOffset);
+                curl_easy_setopt(task.EasyHandle, CURLoption.CURLOPT_RESUME_FROM_LARGE, task.ResumeOffset);
                 task.FileStream = new FileStream(task.FilePath, FileMode.Append, FileAccess.Write, FileShare.None);
             }
             else
@@ -322,6 +324,10 @@ internal class CurlMultiDownloader
             var handle = GCHandle.Alloc(task);
             task.Handle = handle;
             var clientData = GCHandle.ToIntPtr(handle);
+            // libcurl keeps only the native entry points: the task holds both delegates so they
+            // are not collected while the transfer runs.
+            task.WriteFunction = writeFunction;
+            task.ProgressFunction = progress;
 
             curl_easy_setopt(task.EasyHandle, CURLoption.CURLOPT_WRITEFUNCTION, writeFunction);
             curl_easy_setopt(task.EasyHandle, CURLoption.CURLOPT_WRITEDATA, clientData);
@@ -330,6 +336,8 @@ internal class CurlMultiDownloader
             curl_easy_setopt(task.EasyHandle, CURLoption.CURLOPT_PROGRESSFUNCTION, progress);
             curl_easy_setopt(task.EasyHandle, CURLoption.CURLOPT_PROGRESSDATA, clientData);
             curl_easy_setopt(task.EasyHandle, CURLoption.CURLOPT_FOLLOWLOCATION, 1);
+            // An HTTP error reply fails the transfer instead of being saved as the file.
+            curl_easy_setopt(task.EasyHandle, CURLoption.CURLOPT_FAILONERROR, 1);
             curl_easy_setopt(task.EasyHandle, CURLoption.CURLOPT_MAXREDIRS, 5);
             curl_easy_setopt(task.EasyHandle, CURLoption.CURLOPT_SSL_VERIFYPEER, 1);
             // 2 makes libcurl check that the certificate name matches the host. Together with
@@ -513,8 +521,12 @@ internal class CurlMultiDownloader
         public string Url { get; set; }
         public string FilePath { get; set; }
         public IntPtr EasyHandle { get; set; }
-        public GCHandle Handle { get; set; }
+        // A field, not a property: Free() must clear the stored handle itself, so that a second
+        // release does not free it again.
+        public GCHandle Handle;
         public FileStream FileStream { get; set; }
+        public WriteCallback WriteFunction { get; set; }
+        public ProgressCallback ProgressFunction { get; set; }
         public long ResumeOffset { get; set; }
         public DateTime StartTime { get; set; }
         public bool IsPaused { get; set; }
