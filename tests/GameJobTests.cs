@@ -54,6 +54,14 @@ namespace Rennevex.Launcher.Tests
             Assert.Equal(GameInstallStatus.Installed, AppSettings.Instance.GameInstallStatus);
         }
 
+        private void PutPartsOnDisk()
+        {
+            foreach (string url in PackageUrls)
+            {
+                File.Copy(Path.Combine(launcher.DataDir, "files", Path.GetFileName(new Uri(url).LocalPath)), GameCommon.GetGameDownloadRealFilePath(url));
+            }
+        }
+
         private static string TrackedEvents => File.ReadAllText(Path.Combine(Application.StartupPath, "logs", "track-events.log"));
 
         [Fact]
@@ -110,6 +118,35 @@ namespace Rennevex.Launcher.Tests
             Assert.True((long)resumed["actionData"]["bytesReceived"] > 0);
             launcher.WaitForGameStatus(GameInstallStatus.Installed);
             AssertInstalled("1.0.0");
+
+            // A pause while a failed part waits for its retry round is reported too, and the
+            // download can then go on.
+            launcher.ResetGameState();
+            CheckGameVersion(GameInstallStatus.NotInstalled);
+            File.WriteAllText(GameCommon.GetGameDownloadRealFilePath(PackageUrls[0]), "");
+            launcher.Send("downloadGame");
+            launcher.WaitFor("downloading");
+            Thread.Sleep(1000);
+            launcher.Send("pauseDownload");
+            launcher.WaitFor("downloadPaused", timeoutSeconds: 15);
+            File.Delete(GameCommon.GetGameDownloadRealFilePath(PackageUrls[0]));
+            launcher.Send("downloadGame");
+            launcher.WaitForGameStatus(GameInstallStatus.Installed);
+        }
+
+        [Fact]
+        public void EveryPartOnDisk_FinishesWithoutADownload_AndCanStillBePaused()
+        {
+            launcher.MakeSample("--package", "zip", "--game-version", "1.0.0");
+            CheckGameVersion(GameInstallStatus.NotInstalled);
+            PutPartsOnDisk();
+            bool finished = false;
+            var downloader = new MultiZipsDownloaderToExtract { downloadFinishCallback = () => finished = true };
+
+            downloader.StartDownload(GamePlugin.GetInstance().GetGameVersionInfo());
+            Assert.True(finished);
+            downloader.StopDownload();
+            Assert.True(LauncherFixture.WaitUntil(() => MultiExtractZipWith7zShellByDownloader.GetInstance().LoadExtractedFilesRecord().Count == PackageUrls.Count));
         }
 
         [Fact]
@@ -170,10 +207,7 @@ namespace Rennevex.Launcher.Tests
         {
             launcher.MakeSample("--package", "zip", "--game-version", "1.0.0");
             CheckGameVersion(GameInstallStatus.NotInstalled);
-            foreach (string url in PackageUrls)
-            {
-                File.Copy(Path.Combine(launcher.DataDir, "files", Path.GetFileName(new Uri(url).LocalPath)), GameCommon.GetGameDownloadRealFilePath(url));
-            }
+            PutPartsOnDisk();
             AppSettings.Instance.GameExeVersion = "1.0.0";
             AppSettings.Instance.GameDownloadType = 0;
             AppSettings.Instance.GameInstallStatus = (int)GameStatus.WaitingForUnzip;

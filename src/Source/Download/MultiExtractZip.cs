@@ -62,15 +62,17 @@ namespace Rennevex.Launcher.Source.Download
                 else
                 {
                     RennevexLogger.ErrorLog("解压文件不存在，无法解压：" + zipFilePath + "，请重新下载该文件");
-                    // A missing archive is reported but the others are still queued, so extraction
-                    // continues without it.
+                    // A missing archive ends the run with its error: without it the install would
+                    // be reported finished with part of the game missing.
                     multiUnzipErrorCallback?.Invoke(zipFilePath, "解压文件不存在，无法解压，请重新下载该文件");
+                    IsWorking = false;
+                    return;
                 }
             }
             
             RennevexLogger.InfoLog("this zippackage size ：" + filesTotalSize);
             multiUnzipStartCallback?.Invoke();
-            // With every archive missing there is nothing to extract; each was reported above.
+            // Dequeue would throw on an empty queue: with no archive there is nothing to extract.
             if (unZipTaskQueue.Count == 0)
             {
                 IsWorking = false;

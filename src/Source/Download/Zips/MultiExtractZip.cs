@@ -32,6 +32,8 @@ namespace Rennevex.Launcher.Source.Download.Zips
         // 添加信号量来控制并发数量
         private SemaphoreSlim semaphore;
         private CancellationTokenSource cancellationTokenSource;
+        // A start made while a stopped run's workers are still ending; it runs once they have.
+        private GameVersionInfo? pendingStart;
 
         // 添加活跃任务计数
         private int activeTasks = 0;
@@ -132,7 +134,10 @@ namespace Rennevex.Launcher.Source.Download.Zips
         public override void StartExtract(GameVersionInfo gameVersionInfo)
         {
             if (IsWorking)
+            {
+                if (cancellationTokenSource.IsCancellationRequested) pendingStart = gameVersionInfo;
                 return;
+            }
             IsWorking = true;
 
             // 初始化
@@ -351,7 +356,15 @@ namespace Rennevex.Launcher.Source.Download.Zips
                 if (token.IsCancellationRequested)
                 {
                     RennevexLogger.InfoLog("解压任务已停止", "");
-                    IsWorking = false;
+                    // On the UI thread, where StartExtract is called, so a start kept meanwhile is
+                    // made, not lost.
+                    App.LauncherApplication.GetInstance().InvokeOnUiThread(delegate ()
+                    {
+                        IsWorking = false;
+                        GameVersionInfo? next = pendingStart;
+                        pendingStart = null;
+                        if (next != null) StartExtract(next);
+                    });
                     return;
                 }
                 
@@ -498,7 +511,8 @@ namespace Rennevex.Launcher.Source.Download.Zips
                 cancellationTokenSource?.Cancel();
 
                 // IsWorking is cleared by the run once its cancelled workers have ended, so a new
-                // StartExtract cannot replace the queue, semaphore and failure map under them.
+                // StartExtract cannot replace the queue, semaphore and failure map under them; such
+                // a start is kept and made then.
 
                 // 记录停止日志
                 RennevexLogger.InfoLog("解压任务已停止", "");

@@ -486,8 +486,9 @@ namespace Rennevex.Launcher.Source.Download.Zips
 
         public override void StopDownload()
         {
-            // Cancels the shared token. The queue loop and the file downloads all observe it.
-            _downloadCts.Cancel();
+            // Cancels the shared token. The queue loop and the file downloads all observe it. A run
+            // that found every part on disk made no token.
+            _downloadCts?.Cancel();
         }
 
         public override void CloseDownload()

@@ -188,6 +188,9 @@ namespace Rennevex.Launcher.Source.Download.Zips
             if (_downloadCts.Token.IsCancellationRequested)
             {
                 RennevexLogger.InfoLog("下载已暂停");
+                // A pause in the delay before a retry round stops no download task, so the pause
+                // is reported here; DownloadStopCallback reports it once.
+                InvokeOnUiThread(() => DownloadStopCallback(string.Empty));
             }
         }
 
@@ -524,8 +527,8 @@ namespace Rennevex.Launcher.Source.Download.Zips
         public override void StopDownload()
         {
             // Cancels the token shared by the queue loop and every file download, including retry
-            // rounds.
-            this._downloadCts.Cancel();
+            // rounds. A run that found every part on disk made no token.
+            this._downloadCts?.Cancel();
         }
 
         public override void CloseDownload()
