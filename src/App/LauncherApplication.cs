@@ -80,21 +80,21 @@ namespace Rennevex.Launcher.App
 
         private void InitDataTrackSDK()
         {
-            ThinkingPCSDKManager tm = ThinkingPCSDKManager.getInstance();
+            ThinkingPCSDKManager sdkManager = ThinkingPCSDKManager.getInstance();
             // Running type 2 selects the test analytics project and host; every other value uses
             // production.
             if (runningType == (int)RunningType.TEST)
             {
                 // Each manifest lookup throws KeyNotFoundException if the key is missing, or
                 // NullReferenceException if no manifest was loaded for this GameId.
-                tm.InitThinkingPCSDK(
+                sdkManager.InitThinkingPCSDK(
                 SettingConfigManager.GetInstance().GetManifest()["Datasdk_appid_test"],
                 SettingConfigManager.GetInstance().GetManifest()["Data_Test_host"],
                 SettingConfigManager.GetInstance().GetManifest()["projectgroupname"], true);
             }
             else
             {
-                tm.InitThinkingPCSDK(
+                sdkManager.InitThinkingPCSDK(
                 SettingConfigManager.GetInstance().GetManifest()["Datasdk_appid_prod"],
                 SettingConfigManager.GetInstance().GetManifest()["Data_Release_host"],
                 SettingConfigManager.GetInstance().GetManifest()["projectgroupname"], true);
@@ -109,7 +109,7 @@ namespace Rennevex.Launcher.App
                  .ChannelId(SettingConfigManager.GetInstance().GetManifest()["channelId"])
                  .SubChannelId(SettingConfigManager.GetInstance().GetManifest()["subChannelId"])
                  .BuildCode(Resources.AppBuildCode);
-            tm.SetSuperPropperties(properties);
+            sdkManager.SetSuperPropperties(properties);
         }
         private void InitLangIndexAndFont()
         {

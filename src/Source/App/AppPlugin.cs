@@ -328,10 +328,10 @@ namespace Rennevex.Launcher.Source.App
             var defaultVideoPath = GetDefaultVideoPath();
             // If the bundled default video has the same hash as the server video, nothing is
             // downloaded or changed. The default path is empty for CN and for unknown game ids.
-            var currentVideomd5 = Launcher.Utils.FileUtil.GetFileMD5(defaultVideoPath);
-            RennevexLogger.InfoLog("Default video md5 is " + currentVideomd5);
+            var defaultVideomd5 = Launcher.Utils.FileUtil.GetFileMD5(defaultVideoPath);
+            RennevexLogger.InfoLog("Default video md5 is " + defaultVideomd5);
             RennevexLogger.InfoLog("Server video md5 is " + serverVideomd5);
-            if (serverVideomd5.Equals(currentVideomd5))
+            if (serverVideomd5.Equals(defaultVideomd5))
             {
                 RennevexLogger.InfoLog("Default video md5 is the same , do not need to download");
                 return;
@@ -374,7 +374,7 @@ namespace Rennevex.Launcher.Source.App
                     await fileDownloader.DownloadFileAsync(LauncherUtils.GetVideoTempFilePathByUrl(posterVideoInfo.versionVideoUrl), null, null, null, null, (id, path) =>
                     {
                         FileCompletedCallback(posterVideoInfo, id, path);
-                    }, (id, msg) =>
+                    }, (id, ex) =>
                      {
                          //下载失败没必要尝试其他方式，后面更新器还会来检查
                          LauncherApplication.GetInstance().InvokeOnUiThread(() =>

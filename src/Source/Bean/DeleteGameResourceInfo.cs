@@ -17,13 +17,10 @@ namespace Rennevex.Launcher.Source.Bean
         {
         }
 
-        /// <summary>
-        /// The second argument is stored as percent.
-        /// </summary>
-        public DeleteGameResourceInfo(string deleteItemName, double processed, int code = 200, string message = "")
+        public DeleteGameResourceInfo(string deleteItemName, double percent, int code = 200, string message = "")
         {
             this.deleteItemName = deleteItemName;
-            this.percent = processed;
+            this.percent = percent;
             this.code = code;
             this.message = message;
         }

@@ -194,10 +194,10 @@ namespace Rennevex.Launcher.Source.Game
             long fileSize = 0;
 
             // 拼接文件名和目录，路径
-            var gameExeDefaultInstallDir = GetGameExeInstallDirByDefault();
+            var gameExeInstallDir = GetGameExeInstallDirByDefault();
 
             // 先判断文件是否存在，文件存在则返回
-            var realZipFileInfo = new FileInfo(Path.Combine(gameExeDefaultInstallDir, GetGameDownloadRealFilePath(url)));
+            var realZipFileInfo = new FileInfo(Path.Combine(gameExeInstallDir, GetGameDownloadRealFilePath(url)));
             // A finished file wins over its .tmp partner. Zero-length files count as absent, and
             // the result is 0 when neither has data.
             if (realZipFileInfo.Exists && realZipFileInfo.Length > 0)
@@ -207,10 +207,10 @@ namespace Rennevex.Launcher.Source.Game
             }
 
             // 文件不存在，则临时下载文件存在，则返回对应的长度
-            var zipFileInfo = new FileInfo(Path.Combine(gameExeDefaultInstallDir, GetGameDownloadTempFilePath(url)));
-            if (zipFileInfo.Exists && zipFileInfo.Length > 0)
+            var tempZipFileInfo = new FileInfo(Path.Combine(gameExeInstallDir, GetGameDownloadTempFilePath(url)));
+            if (tempZipFileInfo.Exists && tempZipFileInfo.Length > 0)
             {
-                fileSize += zipFileInfo.Length;
+                fileSize += tempZipFileInfo.Length;
                 return fileSize;
             }
 

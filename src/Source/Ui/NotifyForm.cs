@@ -100,16 +100,16 @@ namespace Rennevex.Launcher.Source.Ui
             if (titleLabel.Size.Height == Title_Height)
             {
                 //设置标签位置（距离底边 Height - footHeight + margeTop + tltleHeight）
-                var height = Height - FootHeight + Marge_Top;
+                var titleTop = Height - FootHeight + Marge_Top;
                 titleLabel.Location = new Point(Marge_Left + Icon_Size + Marge_Left_offset, Height - FootHeight + Marge_Top);
-                messageLabel.Location = new Point(Marge_Left + Icon_Size + Marge_Left_offset, height + titleLabel.Size.Height);
+                messageLabel.Location = new Point(Marge_Left + Icon_Size + Marge_Left_offset, titleTop + titleLabel.Size.Height);
             }
             else
             {
                 //设置标签位置（距离底边 Height - footHeight + margeTop + tltleHeight）
-                var height = Height - FootHeight + Marge_Top + titleLabel.Size.Height / 4;
-                titleLabel.Location = new Point(Marge_Left + Icon_Size + Marge_Left_offset, height);
-                messageLabel.Location = new Point(Marge_Left + Icon_Size + Marge_Left_offset, height + titleLabel.Size.Height + Marge_Top);
+                var titleTop = Height - FootHeight + Marge_Top + titleLabel.Size.Height / 4;
+                titleLabel.Location = new Point(Marge_Left + Icon_Size + Marge_Left_offset, titleTop);
+                messageLabel.Location = new Point(Marge_Left + Icon_Size + Marge_Left_offset, titleTop + titleLabel.Size.Height + Marge_Top);
             }
 
             Controls.Add(messageLabel);
@@ -242,8 +242,8 @@ namespace Rennevex.Launcher.Source.Ui
             // Alpha 132 of 255 is about 52% black, darkening the banner under the footer text.
             using (SolidBrush brush = new SolidBrush(Color.FromArgb(132, 0, 0, 0)))
             {
-                Rectangle rectangle2 = new Rectangle(0, this.Height - FootHeight, this.Width, FootHeight);
-                e.Graphics.FillRectangle(brush, rectangle2); // 绘制底部区域
+                Rectangle footerRect = new Rectangle(0, this.Height - FootHeight, this.Width, FootHeight);
+                e.Graphics.FillRectangle(brush, footerRect); // 绘制底部区域
             }
 
             //绘制构图icon

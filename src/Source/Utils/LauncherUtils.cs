@@ -74,15 +74,15 @@ namespace Rennevex.Launcher.Source.Utils
             }
 
             // 03 使用 . 分割版本
-            int[] arr1 = SplitVersion(serverVersion);
-            int[] arr2 = SplitVersion(targetVersion);
-            int maxLength = Math.Max(arr1.Length, arr2.Length);
+            int[] serverParts = SplitVersion(serverVersion);
+            int[] targetParts = SplitVersion(targetVersion);
+            int maxLength = Math.Max(serverParts.Length, targetParts.Length);
 
             // 04 循环比较
             for (int i = 0; i < maxLength; i++)
             {
-                int valueFirst = i < arr1.Length ? arr1[i] : 0;
-                int valueSecond = i < arr2.Length ? arr2[i] : 0;
+                int valueFirst = i < serverParts.Length ? serverParts[i] : 0;
+                int valueSecond = i < targetParts.Length ? targetParts[i] : 0;
 
                 // 版本1较新
                 if (valueFirst > valueSecond)

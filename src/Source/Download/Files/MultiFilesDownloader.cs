@@ -605,7 +605,7 @@ namespace Rennevex.Launcher.Source.Download.Files
         /// <summary>
         /// 单个文件下载开始回调
         /// </summary>
-        private void DownloadStartCallback(string downloadTaskId)
+        private void DownloadStartCallback(string fileDest)
         {
             // Only the first file start in a session reports the start state. Is_ByteWriteToFile
             // stays set until Reset, a stop callback or the end of a fully successful run.
@@ -646,9 +646,9 @@ namespace Rennevex.Launcher.Source.Download.Files
         /// <summary>
         /// 计算未下载的文件
         /// </summary>
-        private List<MultiFilesInfo> ComputerNotDownloadFileInfo(List<MultiFilesInfo> list1, List<MultiFilesInfo> list2)
+        private List<MultiFilesInfo> ComputerNotDownloadFileInfo(List<MultiFilesInfo> jsonFileInfos, List<MultiFilesInfo> dbFileInfos)
         {
-            return list1.Except(list2).ToList();
+            return jsonFileInfos.Except(dbFileInfos).ToList();
         }
 
         public override void StopDownload()

@@ -336,8 +336,8 @@ namespace Rennevex.Launcher.Source.Download.Zips
         /// <summary>
         /// 下载任务开始
         /// </summary>
-        /// <param name="downloadTaskId"></param>
-        private void DownloadStartCallback(string downloadTaskId)
+        /// <param name="fileName"></param>
+        private void DownloadStartCallback(string fileName)
         {
             // Only the first task to start sends the start event, until a finish, error or pause
             // clears the flag.
@@ -345,7 +345,7 @@ namespace Rennevex.Launcher.Source.Download.Zips
             {
                 return;
             }
-            RennevexLogger.DebugLog("Download task start, downloadTaskId:  " + downloadTaskId);
+            RennevexLogger.DebugLog("Download task start, downloadTaskId:  " + fileName);
             _lastSpeedCheckTime = System.DateTime.Now;
             _lastDownloadedBytes = bytesReceived;
             bytesTotal = m_gameVersionInfo.currentPackageInfo.packageSize; //总字节数

@@ -342,15 +342,15 @@ namespace Rennevex.Launcher.Source.Download.Zips
         /// <summary>
         /// 下载任务开始
         /// </summary>
-        /// <param name="downloadTaskId"></param>
-        private void DownloadStartCallback(string downloadTaskId)
+        /// <param name="fileName"></param>
+        private void DownloadStartCallback(string fileName)
         {
             // Only the first task to start sends the start event for the run.
             if (Is_ByteWriteToFile)
             {
                 return;
             }
-            RennevexLogger.DebugLog("Download task start, downloadTaskId:  " + downloadTaskId);
+            RennevexLogger.DebugLog("Download task start, downloadTaskId:  " + fileName);
             _lastSpeedCheckTime = System.DateTime.Now;
             _lastDownloadedBytes = bytesReceived;
             bytesTotal = m_gameVersionInfo.currentPackageInfo.packageSize; //总字节数
