@@ -104,11 +104,11 @@ namespace Rennevex.Launcher.Tests
             launcher.WaitFor("downloading", m => (long)m["actionData"]["bytesReceived"] > 0);
             launcher.Send("pauseDownload");
             launcher.WaitFor("downloadPaused");
-            Assert.Equal(1, AppSettings.Instance.GameInstallStatus);
+            Assert.Equal((int)GameStatus.GAMING_DOWNLOADING, AppSettings.Instance.GameInstallStatus);
 
             // What the next start does: the game check reports "downloading" with the progress on disk.
             GamePlugin.GetInstance().CheckGameVersion(false);
-            JObject status = launcher.WaitForGameStatus(1);
+            JObject status = launcher.WaitForGameStatus((int)GameStatus.GAMING_DOWNLOADING);
             double percent = (double)status["actionData"]["downloadingInfo"]["percent"];
             Assert.InRange(percent, 0.01, 99.99);
 

@@ -2,6 +2,7 @@ using Rennevex.Launcher.Bean;
 using Rennevex.Common.Util;
 using Rennevex.Launcher.Config;
 using Rennevex.Launcher.Constants;
+using Rennevex.Launcher.Core.Config;
 using Rennevex.Launcher.Properties;
 using Rennevex.Launcher.Source.Bean;
 using Rennevex.Launcher.Source.Game;
@@ -114,7 +115,7 @@ namespace Rennevex.Launcher.App
         private void InitLangIndexAndFont()
         {
             // GameId 90001 always forces language index 3, overriding any saved choice.
-            if (Convert.ToInt32((Resources.GameId ?? "-1")) == 90001)
+            if (Convert.ToInt32((Resources.GameId ?? "-1")) == (int)AppId.KO)
             {
                 langIndex = 3;
                 Launcher.Config.AppSettings.Instance.Language_index = langIndex;

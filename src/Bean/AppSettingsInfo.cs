@@ -1,5 +1,6 @@
 using Rennevex.Launcher.App;
 using Rennevex.Launcher.Config;
+using Rennevex.Launcher.Source.Utils;
 using Rennevex.Launcher.Utils;
 
 namespace Rennevex.Launcher.Bean
@@ -12,7 +13,7 @@ namespace Rennevex.Launcher.Bean
         public string gameId="60001";
         public int launcherLang=1;
         public string langFontFamily="Segoe UI";
-        public int runningType=3;
+        public int runningType=(int)RunningType.RELEASE;
         public string appVersion= "";
         public bool isAutoStart;
         public bool isMinimizednByCloseBtn;

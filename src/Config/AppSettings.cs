@@ -84,9 +84,9 @@ namespace Rennevex.Launcher.Config
             SetValue("DownloadSpeed", 0);
             SetValue("DownloadSpeedLimit", false);
             SetValue("GameExePath", "");
-            SetValue("GameInstallStatus", 0);
+            SetValue("GameInstallStatus", Constants.GameInstallStatus.NotInstalled);
             SetValue("GameExeVersion", "");
-            SetValue("GameUpdateType", 1);
+            SetValue("GameUpdateType", (int)Constants.GameUpdateType.FullPackage);
             SetValue("AppDataDir", "AppData");//游戏包缓存位置
             SetValue("GameZipsTotalSize", 0L);
             SetValue("Notifications_Id", 0);
@@ -191,7 +191,7 @@ namespace Rennevex.Launcher.Config
         /// </summary>
         public int GameInstallStatus
         {
-            get => GetValue("GameInstallStatus", 0);
+            get => GetValue("GameInstallStatus", Constants.GameInstallStatus.NotInstalled);
             set => SetValue("GameInstallStatus", value);
         }
         /// <summary>
@@ -207,7 +207,7 @@ namespace Rennevex.Launcher.Config
         /// </summary>
         public int GameUpdateType
         {
-            get => GetValue("GameUpdateType", 1);
+            get => GetValue("GameUpdateType", (int)Constants.GameUpdateType.FullPackage);
             set => SetValue("GameUpdateType", value);
         }
         /// <summary>

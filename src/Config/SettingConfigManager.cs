@@ -1,4 +1,5 @@
 using Rennevex.Launcher.Constants;
+using Rennevex.Launcher.Core.Config;
 using Rennevex.Launcher.Properties;
 using Rennevex.Launcher.Utils;
 using Rennevex.Common.Util;
@@ -46,22 +47,22 @@ namespace Rennevex.Launcher.Config
 
             // Only 60001, 70001 and 90001 load a manifest; for 50001 and any other id the manifest
             // stays null, and GetManifest callers that index into it will throw.
-            if (launcherType == 60001)
+            if (launcherType == (int)AppId.EN)
             {
                 string content = Encoding.UTF8.GetString(Resources.launchermanifest_pjm_en);
                 loadManifest(content);
             }
-            else if (launcherType == 70001)
+            else if (launcherType == (int)AppId.JP)
             {
                 string content = Encoding.UTF8.GetString(Resources.launchermanifest_pjm_jp);
                 loadManifest(content);
             }
-            else if (launcherType == 90001)
+            else if (launcherType == (int)AppId.KO)
             {
                 string content = Encoding.UTF8.GetString(Resources.launchermanifest_pjm_kr);
                 loadManifest(content);
             }
-            else if (launcherType == 50001)
+            else if (launcherType == (int)AppId.CN)
             {
 
             }

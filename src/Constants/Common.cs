@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Rennevex.Launcher.Core.Config;
 
 namespace Rennevex.Launcher.Constants
 {
@@ -16,13 +17,13 @@ namespace Rennevex.Launcher.Constants
         {
             switch (gameId)
             {
-                case 50001:
+                case (int)AppId.CN:
                     return Config_File_CN;
-                case 60001:
+                case (int)AppId.EN:
                     return Config_File_EN;
-                case 70001:
+                case (int)AppId.JP:
                     return Config_File_JP;
-                case 90001:
+                case (int)AppId.KO:
                     return Config_File_KR;
                 default:
                     return Config_File_EN;
