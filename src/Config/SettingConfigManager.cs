@@ -49,18 +49,15 @@ namespace Rennevex.Launcher.Config
             // stays null, and GetManifest callers that index into it will throw.
             if (launcherType == (int)AppId.EN)
             {
-                string content = Encoding.UTF8.GetString(Resources.launchermanifest_pjm_en);
-                loadManifest(content);
+                loadManifest(Encoding.UTF8.GetString(Resources.launchermanifest_pjm_en));
             }
             else if (launcherType == (int)AppId.JP)
             {
-                string content = Encoding.UTF8.GetString(Resources.launchermanifest_pjm_jp);
-                loadManifest(content);
+                loadManifest(Encoding.UTF8.GetString(Resources.launchermanifest_pjm_jp));
             }
             else if (launcherType == (int)AppId.KO)
             {
-                string content = Encoding.UTF8.GetString(Resources.launchermanifest_pjm_kr);
-                loadManifest(content);
+                loadManifest(Encoding.UTF8.GetString(Resources.launchermanifest_pjm_kr));
             }
             else if (launcherType == (int)AppId.CN)
             {

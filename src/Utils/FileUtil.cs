@@ -112,8 +112,7 @@ namespace Rennevex.Launcher.Utils
         {
             try
             {
-                var root = Path.GetPathRoot(dirPath);
-                var driveInfo = new DriveInfo(root);
+                var driveInfo = new DriveInfo(Path.GetPathRoot(dirPath));
                 if (!driveInfo.IsReady)
                 {
                     return -2;
@@ -168,8 +167,7 @@ namespace Rennevex.Launcher.Utils
                     return "路径不存在";
                 }
 
-                var root = Path.GetPathRoot(dirPath);
-                var driveInfo = new DriveInfo(root);
+                var driveInfo = new DriveInfo(Path.GetPathRoot(dirPath));
 
                 if (!driveInfo.IsReady)
                 {

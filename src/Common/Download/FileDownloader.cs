@@ -93,8 +93,7 @@ namespace Rennevex.Common.Download
 
         private async Task DownloadAsync(string savePath, DownloadStartCallback onStart, DownloadProgressCallback onProgress, CancellationToken cancellationToken, bool resume)
         {
-            string dir = Path.GetDirectoryName(Path.GetFullPath(savePath));
-            Directory.CreateDirectory(dir);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(savePath)));
 
             long existingBytes = resume && File.Exists(savePath) ? new FileInfo(savePath).Length : 0;
             cancellationToken.ThrowIfCancellationRequested();

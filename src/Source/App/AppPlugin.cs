@@ -420,8 +420,7 @@ namespace Rennevex.Launcher.Source.App
                     LauncherApplication.GetInstance().InvokeOnUiThread(() =>
                     {
                         this.isDownloading = false;
-                        var fileName = LauncherUtils.GetFileNameFromUrl(posterVideoInfo.versionVideoUrl);
-                        AppSettings.Instance.BgVideoName = fileName;
+                        AppSettings.Instance.BgVideoName = LauncherUtils.GetFileNameFromUrl(posterVideoInfo.versionVideoUrl);
                         AppSettings.Instance.Save();
                         videoUpdateDelegate?.Invoke(posterVideoInfo);
                     });

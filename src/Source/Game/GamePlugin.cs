@@ -205,8 +205,7 @@ namespace Rennevex.Launcher.Source.Game
             }
             try
             {
-                string localver = File.ReadAllText(iniPath).Trim();
-                return localver == lastVersion;
+                return File.ReadAllText(iniPath).Trim() == lastVersion;
             }
             catch (Exception ex)
             {

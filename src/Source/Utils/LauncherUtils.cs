@@ -215,8 +215,7 @@ namespace Rennevex.Launcher.Source.Utils
             {
                 if (speedBytesPerSecond >= factor)
                 {
-                    double value = speedBytesPerSecond / factor;
-                    return $"{value:F2} {unit}";
+                    return $"{speedBytesPerSecond / factor:F2} {unit}";
                 }
             }
 
@@ -243,8 +242,7 @@ namespace Rennevex.Launcher.Source.Utils
             {
                 if (totalBytes >= factor)
                 {
-                    double value = totalBytes / factor;
-                    return $"{value:F2} {unit}";
+                    return $"{totalBytes / factor:F2} {unit}";
                 }
             }
 

@@ -103,8 +103,7 @@ class MultiExtractFiles : ExtractInterface
             // Round-robin split, so batch sizes differ by at most one: 25 files over 4 batches
             // gives 7, 6, 6, 6. With more batches than files, some batches stay empty and their
             // tasks end at once.
-            int batchIndex = i % batchCount;
-            batches[batchIndex].Add(fileList[i]);
+            batches[i % batchCount].Add(fileList[i]);
         }
         
         return batches;

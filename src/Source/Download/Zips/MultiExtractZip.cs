@@ -76,8 +76,7 @@ namespace Rennevex.Launcher.Source.Download.Zips
             {
                 if (File.Exists(extractedFilesRecordPath))
                 {
-                    string[] lines = File.ReadAllLines(extractedFilesRecordPath);
-                    foreach (string line in lines)
+                    foreach (string line in File.ReadAllLines(extractedFilesRecordPath))
                     {
                         if (!string.IsNullOrWhiteSpace(line))
                         {
